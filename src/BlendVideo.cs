@@ -1,0 +1,60 @@
+using System.Diagnostics;
+using Newtonsoft.Json;
+
+namespace ALBELOR.AV
+{
+    /// <summary>
+    /// Video crossfade; blends A and B into C by the effect's progress through its length.
+    /// </summary>
+    [JsonObject(MemberSerialization.OptIn)]
+    public class BlendVideo : VideoEffect
+    {
+        protected BlendVideo()
+        {
+
+        }
+
+        public BlendVideo(double start, double length) : base(start, length, 2)
+        {
+        }
+
+        protected override unsafe void Execute(double clock, AVImage imageA, AVImage imageB, AVImage imageC)
+        {
+
+            // With a missing input the base effect handles the frame instead of blending.
+            if (imageA == null || imageB == null)
+            {
+                base.Execute(clock, imageA, imageB, imageC);
+                return;
+            }
+
+            int percent = this.ClockInPercent(clock);
+
+            // Mismatched formats are only traced; blending still goes ahead using A's size.
+            if (IsNotCompatible(imageA.PixelFormat, imageB.PixelFormat))
+                Trace.WriteLine($"A:{imageA.PixelFormat} B:{imageB.PixelFormat}");
+
+            if (IsNotCompatible(imageA.PixelFormat, imageC.PixelFormat))
+                Trace.WriteLine($"A:{imageA.PixelFormat} C:{imageC.PixelFormat}");
+
+            // The weight is 100 minus the percent, so at the start of the effect A gets the full
+            // weight.
+            VideoFilter.Blend(imageA.Frame, imageB.Frame, imageC.Frame, imageA.Size.Width, imageA.Size.Height, 100-percent);
+        }
+
+        /// <summary>
+        /// YUV420P and YUVA420P count as compatible because they share the same Y, U and V plane
+        /// layout.
+        /// </summary>
+        private static bool IsNotCompatible(FFmpeg.AutoGen.Abstractions.AVPixelFormat aVPixelFormat1, FFmpeg.AutoGen.Abstractions.AVPixelFormat aVPixelFormat2)
+        {
+            if (aVPixelFormat1 == aVPixelFormat2)
+                return false;
+
+            if (aVPixelFormat1 == FFmpeg.AutoGen.Abstractions.AVPixelFormat.AV_PIX_FMT_YUV420P || aVPixelFormat1 == FFmpeg.AutoGen.Abstractions.AVPixelFormat.AV_PIX_FMT_YUVA420P)
+                if (aVPixelFormat2 == FFmpeg.AutoGen.Abstractions.AVPixelFormat.AV_PIX_FMT_YUV420P || aVPixelFormat2 == FFmpeg.AutoGen.Abstractions.AVPixelFormat.AV_PIX_FMT_YUVA420P)
+                    return false;
+            return true;
+        }
+    }
+}

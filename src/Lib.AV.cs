@@ -1,0 +1,34 @@
+#nullable enable
+
+using System.Runtime.CompilerServices;
+using FFmpeg.AutoGen;
+using static FFmpeg.AutoGen.ffmpeg;
+
+namespace ALBELOR.AV;
+
+public static unsafe class Lib
+{
+    public static void MemCopy(byte* dst, byte* src, int length)
+    {
+        Buffer.MemoryCopy(src, dst, length, length);
+    }
+
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public static void CheckAVError(int code, string message, bool throwException = true)
+    {
+        // Non-negative codes count as success; FFmpeg reports failures as negative values.
+        if (code >= 0) return;
+        // With throwException false a failure is silently ignored.
+        if (throwException) throw new AVException(code, message);
+    }
+
+    public static string AVErrorToString(int error)
+    {
+        const int BufSize = 1024;
+        var buf = stackalloc byte[BufSize];
+        // av_strerror always NUL-terminates within BufSize, so the string constructor stops inside
+        // the buffer.
+        av_strerror(error, buf, BufSize);
+        return new string((sbyte*)buf);
+    }
+}
