@@ -7,7 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using ALBELOR.Sys;
-using FFmpeg.AutoGen.Abstractions;
+using FFmpeg.AutoGen;
 
 
 namespace ALBELOR.AV
@@ -236,7 +236,7 @@ namespace ALBELOR.AV
         ~AVDecoder()
         {
             Debug.WriteLine($"finalizer dispose for {this} {_Disposed}");
-            if (_Disposed)
+            if (!_Disposed)
             {
                 Dispose();
             }
@@ -693,6 +693,19 @@ namespace ALBELOR.AV
             AddOrDisposeDecodeStream(vds, Flags.IgnoreVideo);
         }
 
+        /// <summary>
+        /// Like ParseVideoStream for the first audio stream: the stream is decoded to the wanted
+        /// sample format, rate and layout, or to the stream's own where none was given.
+        /// </summary>
+        void ParseAudioStream(StreamInfo streamInfo)
+        {
+            AudioDecodeStream ads = new AudioDecodeStream(Info, streamInfo, _Flags, _SampleFormat, SampleRate, _ChannelLayout, _Selector);
+            _SampleFormat = ads.SampleFormat;
+            SampleRate = ads.SampleRate;
+            AudioTimeBase = ads.OutputTimeBase;
+            AddOrDisposeDecodeStream(ads, Flags.IgnoreAudio);
+        }
+
         void AddOrDisposeDecodeStream(DecodeStream decodeStream, AVDecoder.Flags flag)
         {
             if (this._Flags.HasFlag(flag))
@@ -845,7 +858,7 @@ namespace ALBELOR.AV
                     // make sure no not free underlying payload if something weird
                     packet->data = null;
 
-                    AVPacket.Done(packet);
+                    AVExtensions.AVPacketDone(packet);
                     if (!AVTools.ResultIsEOF(err))
                     {
                         AVTools.CheckAVError(err, $"{this} read frame result", ThrowOnError);
@@ -886,7 +899,7 @@ namespace ALBELOR.AV
             }
             catch (Exception e)
             {
-                AVPacket.Free(packet);
+                AVExtensions.AVPacketFree(packet);
                 Trace.WriteLine($"{this} readpacketthread exception: {e}");
             }
 
@@ -1019,7 +1032,8 @@ namespace ALBELOR.AV
                 Packet p = _PacketQueue.Dequeue();
                 if (p == null)
                 {
-                    return null;
+                    // The reader has ended the queue: an empty packet marks the end of the file.
+                    return new Packet(ffmpeg.av_packet_alloc(), default(AVRational), default(DateTime));
                 }
 
                 // Packets from the queue were already read and stamped on the reader thread, so
@@ -1036,7 +1050,7 @@ namespace ALBELOR.AV
                 // make sure no not free underlying payload if something weird
                 packet->data = null;
 
-                AVPacket.Done(packet);
+                AVExtensions.AVPacketDone(packet);
                 if (!AVTools.ResultIsEOF(err))
                 {
                     AVTools.CheckAVError(err, $"{this} read frame result", ThrowOnError);
@@ -1081,7 +1095,7 @@ namespace ALBELOR.AV
 
             // MinPTS is lowered whenever an earlier timestamp shows up, so clocks start at zero.
             // For example, a pts of 1200 with MinPTS 1000 and a timebase of 1/1000 gives 0.2 s.
-            long inUnits = packet->TimeStampInUnits;
+            long inUnits = AVExtensions.TimeStampInUnits(packet);
             if (inUnits == ffmpeg.AV_NOPTS_VALUE)
             {
                 // Packets without a timestamp are given a clock of zero.
@@ -1141,8 +1155,10 @@ namespace ALBELOR.AV
             {
                 if (si.Index == packetStreamIndex)
                 {
-                    long units = packet->TimeStampInUnits;
-                    if (units == ffmpeg.AV_NOPTS_VALUE || si.MinPTS <= units)
+                    long units = AVExtensions.TimeStampInUnits(packet);
+                    // A packet marked for discarding (such as audio priming) is never shown, so it
+                    // does not move the zero point.
+                    if (units == ffmpeg.AV_NOPTS_VALUE || si.MinPTS <= units || (packet->flags & ffmpeg.AV_PKT_FLAG_DISCARD) != 0)
                     {
                         break;
                     }

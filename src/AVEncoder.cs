@@ -7,7 +7,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using ALBELOR.Sys;
-using FFmpeg.AutoGen.Abstractions;
+using FFmpeg.AutoGen;
 
 namespace ALBELOR.AV
 {
@@ -58,6 +58,65 @@ namespace ALBELOR.AV
         {
             get { return _Target; }
         }
+        /// <summary>
+        /// Opens an encoder writing to filePath, or through manager (an IOManager in write mode)
+        /// when one is given; the container comes from target.Format or else from the file name.
+        /// With rawInputVideoStream the video is not encoded but remuxed from that stream's
+        /// packets (WritePacket), in outputTimeBase or, when that is default, the input's.
+        /// </summary>
+        public AVEncoder(string filePath, Target target, IOManager manager = null) : this(filePath, target, manager, null, default)
+        {
+        }
+
+        public AVEncoder(string filePath, Target target, IOManager manager, AVStream* rawInputVideoStream, AVRational outputTimeBase)
+        {
+            FilePath = filePath;
+            _Target = target;
+            _Manager = manager;
+            MaxBytesAllowed = long.MaxValue;
+            try
+            {
+                if (_Manager != null)
+                {
+                    _FormatContext = _Manager.Open();
+                    _OutputFormat = ffmpeg.av_guess_format(target.Format, filePath, null);
+                    if (_OutputFormat == null)
+                    {
+                        throw new Exception($"{this}: no output format for {target.Format}");
+                    }
+                    _FormatContext->oformat = _OutputFormat;
+                }
+                else
+                {
+                    AVFormatContext* context = null;
+                    AVTools.CheckAVError(ffmpeg.avformat_alloc_output_context2(&context, null, target.Format, filePath), $"cannot create output context for {filePath}", true);
+                    _FormatContext = context;
+                    _OutputFormat = context->oformat;
+                }
+
+                Init(rawInputVideoStream, outputTimeBase);
+            }
+            catch
+            {
+                CloseContext(_VideoCodecContext, null);
+                CloseContext(_AudioCodecContext, null);
+                if (_IOContext != null)
+                {
+                    ffmpeg.avio_close(_IOContext);
+                }
+                if (_Manager != null)
+                {
+                    _Manager.Dispose();
+                }
+                else if (_FormatContext != null)
+                {
+                    ffmpeg.avformat_free_context(_FormatContext);
+                }
+                _FormatContext = null;
+                throw;
+            }
+        }
+
         /// <summary>
         /// Order matters: streams must exist and the output file must be open before
         /// avformat_write_header, which may also consume the options dictionary.
@@ -726,7 +785,7 @@ namespace ALBELOR.AV
                     }
                     finally
                     {
-                        AVPacket.Free(packet);
+                        AVExtensions.AVPacketFree(packet);
                     }
                 }
             }
@@ -785,9 +844,9 @@ namespace ALBELOR.AV
                     if (OnPacketEncoded != null)
                     {
                         OnPacketEncoded(new Packet(packet, _VideoStream->time_base, wallClock));
-                        // The packet now belongs to the callback's Packet, so it is set to null to
-                        // keep finally from freeing it.
-                        packet = null;
+                        // The packet now belongs to the callback's Packet, so the next one is
+                        // received into a new packet.
+                        packet = ffmpeg.av_packet_alloc();
                     }
                     else
                     {
@@ -804,7 +863,7 @@ namespace ALBELOR.AV
             {
                 if (packet != null)
                 {
-                    AVPacket.Free(packet);
+                    AVExtensions.AVPacketFree(packet);
                 }
             }
 
@@ -978,7 +1037,7 @@ namespace ALBELOR.AV
             }
             finally
             {
-                AVPacket.Free(dap);
+                AVExtensions.AVPacketFree(dap);
             }
         }
     }

@@ -1,7 +1,7 @@
-using FFmpeg.AutoGen.Abstractions;
+using FFmpeg.AutoGen;
 using System;
 using System.Diagnostics;
-using FAA = FFmpeg.AutoGen.Abstractions;
+using FAA = FFmpeg.AutoGen;
 
 namespace ALBELOR.AV {
 	/// <summary>

@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 using System.Diagnostics;
-using FFmpeg.AutoGen.Abstractions;
+using FFmpeg.AutoGen;
 using System.Runtime.InteropServices;
 using System.Drawing;
 
@@ -96,6 +96,7 @@ namespace ALBELOR.AV {
 		}
 
 		public bool IsValid => this.Frame != null;
+		public bool HasData => this.Frame != null && this.Frame->data[0] != null;
 		public AVPixelFormat PixelFormat => (AVPixelFormat)Frame->format;
 		public AVRational SampleAspectRatio => Frame->sample_aspect_ratio;
 
@@ -159,7 +160,7 @@ namespace ALBELOR.AV {
 		static readonly AVImageConverter FrameConverter = new AVImageConverter();
 
 
-		public AVImage(Size size, AVPixelFormat pixelFormat) : this(size, pixelFormat, new AVRational(1, 1), Point.Empty) {
+		public AVImage(Size size, AVPixelFormat pixelFormat) : this(size, pixelFormat, new AVRational { num = 1, den = 1 }, Point.Empty) {
 		}
 
 		public AVImage(Size size, AVPixelFormat pixelFormat, AVRational sampleAspectRatio) : this(size, pixelFormat, sampleAspectRatio, Point.Empty) {
@@ -205,12 +206,12 @@ namespace ALBELOR.AV {
 			}
 		}
 
-		static void DumpIntPtrArray(FFmpeg.AutoGen.Abstractions.byte_ptr8 byte_ptrArray8, int count) {
+		static void DumpIntPtrArray(FFmpeg.AutoGen.byte_ptrArray8 byte_ptrArray8, int count) {
 			for (uint i = 0; i < count; i++)
 				Trace.Write(" " + i + ":" + (IntPtr)byte_ptrArray8[i]);
 		}
 
-		static void DumpIntArray(int8 intArray, int count) {
+		static void DumpIntArray(int_array8 intArray, int count) {
 			for (uint i = 0; i < count; i++)
 				Trace.Write(" " + i + ":" + intArray[i]);
 		}
@@ -238,9 +239,8 @@ namespace ALBELOR.AV {
 
 		internal void Overlay(AVImage overlay, int alpha) {
 			var r = new Rectangle(overlay.Location, overlay.Size);
-			// The overlay is skipped silently unless it lies fully inside this image; an overlay
-			// touching the right or bottom edge is also skipped.
-			if (r.Left < 0 || r.Right >= Size.Width || r.Top < 0 || r.Bottom >= Size.Height)
+			// The overlay is skipped silently unless it lies fully inside this image.
+			if (r.Left < 0 || r.Right > Size.Width || r.Top < 0 || r.Bottom > Size.Height)
 				return;
 			VideoFilter.Overlay(this.Frame, overlay.Frame, this.Frame, overlay.Size.Width, overlay.Size.Height, overlay.Location.X, overlay.Location.Y, alpha);
 		}

@@ -1,4 +1,4 @@
-using FFmpeg.AutoGen.Abstractions;
+using FFmpeg.AutoGen;
 using System;
 using ALBELOR.AV.Interop;
 using System.Drawing;
@@ -129,7 +129,7 @@ namespace ALBELOR.AV {
 			}
 			_Codec = ffmpeg.avcodec_find_decoder(codecID);
 			if (_Codec == null)
-				throw new Exception($"Could not find decoder for {codecID}; lib.initialized:{Lib.Initialized}");
+				throw new Exception($"Could not find decoder for {codecID}; lib.initialized:{Interop.Lib.Initialized}");
 			_CodecContext = ffmpeg.avcodec_alloc_context3(_Codec);
 			AVTools.CheckAVError(ffmpeg.avcodec_open2(_CodecContext, _Codec, null), "cannot init decoder for encoded frames for codec " + codecID);
 		}
@@ -182,7 +182,7 @@ namespace ALBELOR.AV {
 				return result;
 			}
 			finally {
-				AVPacket.Free(avp);
+				AVExtensions.AVPacketFree(avp);
 				ffmpeg.av_frame_free(&outputFrame);
 			}
 		}

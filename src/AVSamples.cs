@@ -1,4 +1,4 @@
-using FFmpeg.AutoGen.Abstractions;
+using FFmpeg.AutoGen;
 using System;
 
 namespace ALBELOR.AV

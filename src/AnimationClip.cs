@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using System;
 using System.Drawing;
-using FFmpeg.AutoGen.Abstractions;
+using FFmpeg.AutoGen;
 
 namespace ALBELOR.AV
 {

@@ -1,5 +1,5 @@
 using System;
-using FFmpeg.AutoGen.Abstractions;
+using FFmpeg.AutoGen;
 
 namespace ALBELOR.AV
 {
@@ -12,6 +12,43 @@ namespace ALBELOR.AV
         private AVChannelLayout* _ChannelLayout;
 
         private AVChannelLayout _CorrectedChannelLayout;
+
+        /// <summary>
+        /// Decodes to sampleFormat, sampleRate and channelLayout; NONE, 0 or null keep what the
+        /// stream has. The layout is copied, so the caller's may live on its stack.
+        /// </summary>
+        public AudioDecodeStream(string info, StreamInfo stream, AVDecoder.Flags flags, AVSampleFormat sampleFormat, int sampleRate, AVChannelLayout* channelLayout, Func<IChunk, bool> filter) : base(info, stream, flags, filter)
+        {
+            _SampleFormat = sampleFormat == AVSampleFormat.AV_SAMPLE_FMT_NONE ? (AVSampleFormat)_CodecPar->format : sampleFormat;
+            _SampleRate = sampleRate > 0 ? sampleRate : _CodecPar->sample_rate;
+            SetChannelLayout(channelLayout != null && channelLayout->nb_channels > 0 ? channelLayout : &_CodecPar->ch_layout);
+        }
+
+        /// <summary>
+        /// Chunks come out of the filter graph counted in samples of the output rate.
+        /// </summary>
+        public AVRational OutputTimeBase => new AVRational { num = 1, den = _SampleRate };
+
+        /// <summary>
+        /// The graph resamples to the output rate, which also puts positions in OutputTimeBase, and
+        /// converts to the output format and layout. A layout of unknown order is taken as the
+        /// default one for its channel count.
+        /// </summary>
+        protected override void InitFilter(AVFrame* frame)
+        {
+            var graph = $"aresample={_SampleRate}, aformat=sample_fmts={ffmpeg.av_get_sample_fmt_name(_SampleFormat)}:sample_rates={_SampleRate}:channel_layouts={(*_ChannelLayout).FilterText}";
+            fixed (AVChannelLayout* layout = &_CorrectedChannelLayout)
+            {
+                ffmpeg.av_channel_layout_uninit(layout);
+                if (frame->ch_layout.order == AVChannelOrder.AV_CHANNEL_ORDER_UNSPEC)
+                    ffmpeg.av_channel_layout_default(layout, frame->ch_layout.nb_channels);
+                else
+                    ffmpeg.av_channel_layout_copy(layout, &frame->ch_layout);
+
+                _StreamFilter = new AudioStreamFilter(frame->sample_rate, (AVSampleFormat)frame->format, layout, TimeBase,
+                    _SampleFormat, _ChannelLayout, graph);
+            }
+        }
 
         /// <summary>
         /// The layout is freed with av_free to match its av_malloc allocation, after the base

@@ -46,13 +46,13 @@ namespace ALBELOR.AV
         /// YUV420P and YUVA420P count as compatible because they share the same Y, U and V plane
         /// layout.
         /// </summary>
-        private static bool IsNotCompatible(FFmpeg.AutoGen.Abstractions.AVPixelFormat aVPixelFormat1, FFmpeg.AutoGen.Abstractions.AVPixelFormat aVPixelFormat2)
+        private static bool IsNotCompatible(FFmpeg.AutoGen.AVPixelFormat aVPixelFormat1, FFmpeg.AutoGen.AVPixelFormat aVPixelFormat2)
         {
             if (aVPixelFormat1 == aVPixelFormat2)
                 return false;
 
-            if (aVPixelFormat1 == FFmpeg.AutoGen.Abstractions.AVPixelFormat.AV_PIX_FMT_YUV420P || aVPixelFormat1 == FFmpeg.AutoGen.Abstractions.AVPixelFormat.AV_PIX_FMT_YUVA420P)
-                if (aVPixelFormat2 == FFmpeg.AutoGen.Abstractions.AVPixelFormat.AV_PIX_FMT_YUV420P || aVPixelFormat2 == FFmpeg.AutoGen.Abstractions.AVPixelFormat.AV_PIX_FMT_YUVA420P)
+            if (aVPixelFormat1 == FFmpeg.AutoGen.AVPixelFormat.AV_PIX_FMT_YUV420P || aVPixelFormat1 == FFmpeg.AutoGen.AVPixelFormat.AV_PIX_FMT_YUVA420P)
+                if (aVPixelFormat2 == FFmpeg.AutoGen.AVPixelFormat.AV_PIX_FMT_YUV420P || aVPixelFormat2 == FFmpeg.AutoGen.AVPixelFormat.AV_PIX_FMT_YUVA420P)
                     return false;
             return true;
         }

@@ -1,5 +1,5 @@
 using System;
-using FFmpeg.AutoGen.Abstractions;
+using FFmpeg.AutoGen;
 using Newtonsoft.Json;
 
 namespace ALBELOR.AV

@@ -6,7 +6,7 @@ using Newtonsoft.Json;
 using System.Reflection;
 using System.Diagnostics;
 using ALBELOR.AV.Util;
-using FFmpeg.AutoGen.Abstractions;
+using FFmpeg.AutoGen;
 
 namespace ALBELOR.AV
 {

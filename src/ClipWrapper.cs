@@ -38,7 +38,7 @@ namespace ALBELOR.AV
 		public override bool HasAudio { get { return _Child?.HasAudio ?? false; } }
 
 
-		public override FFmpeg.AutoGen.Abstractions.AVRational TimeBase
+		public override FFmpeg.AutoGen.AVRational TimeBase
 		{
 			set
 			{

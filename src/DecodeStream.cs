@@ -2,9 +2,9 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 
-using FFmpeg.AutoGen.Abstractions;
+using FFmpeg.AutoGen;
 
-using static FFmpeg.AutoGen.Abstractions.ffmpeg;
+using static FFmpeg.AutoGen.ffmpeg;
 
 namespace ALBELOR.AV
 {
@@ -240,6 +240,10 @@ namespace ALBELOR.AV
 
 					if (AVTools.ResultIsEOF(result))
 					{
+						// Frames still held in the filter graph (yadif, aresample) are drained
+						// before the end is reported.
+						if (_StreamFilter != null && _StreamFilter.AddFrame(null))
+							continue;
 						EndOfStream = true;
 						return null;
 					}

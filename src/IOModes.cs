@@ -1,6 +1,5 @@
 using ALBELOR.AV.Interop;
-using ALBELOR.AV.Interop.IO.Encoders;
-using FFmpeg.AutoGen.Abstractions;
+using FFmpeg.AutoGen;
 
 namespace ALBELOR.AV
 {

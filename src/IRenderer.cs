@@ -1,4 +1,3 @@
-using ALBELOR.AV.Interop.IO.Encoders;
 
 namespace ALBELOR.AV
 {

@@ -1,4 +1,4 @@
-using FFmpeg.AutoGen.Abstractions;
+using FFmpeg.AutoGen;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -151,7 +151,7 @@ namespace ALBELOR.AV
             get
             {
                 // DAR divided by the storage ratio. For 720x576 at 4/3 this is 16/15.
-                return AVRational.Div(this.DisplayAspectRatio, new AVRational() { num = Size.Width, den = Size.Height });
+                return AVExtensions.Div(this.DisplayAspectRatio, new AVRational() { num = Size.Width, den = Size.Height });
             }
         }
 
@@ -501,17 +501,19 @@ namespace ALBELOR.AV
             {
                 // Only a transition from empty can have a waiter, so the pulse goes out only then.
                 // It is sent even for a default(T) entry, which wakes one waiting Dequeue with
-                // nothing to take; Consume then ends. Pulsing before the enqueue is fine because
+                // nothing to take and ends the queue; Consume then ends. Pulsing before the enqueue is fine because
                 // the waiter cannot resume until this lock is released.
                 if (_Queue.Count == 0) Monitor.Pulse(_Queue);
                 if (!EqualityComparer<T>.Default.Equals(entry, default(T)))
                     _Queue.Enqueue(entry);
+                else
+                    Active = false; // the end: Dequeue no longer waits once the queue is empty
             }
         }
 
         /// <summary>
         /// Waits at most once. If the wake-up finds the queue still empty (a default(T) enqueue or
-        /// Close), this returns default(T). After Close it never blocks.
+        /// Close), this returns default(T). After Close or a default(T) enqueue it never blocks.
         /// </summary>
         public T Dequeue()
         {
@@ -690,7 +692,7 @@ namespace ALBELOR.AV
             double angle = 0;
             if (sd != null)
             {
-                var matrix = Unsafe.AsRef<int9>(sd->data);
+                var matrix = Unsafe.AsRef<int_array9>(sd->data);
                 angle = -ffmpeg.av_display_rotation_get(ref matrix);
                 // Folds the angle into about [-0.9, 359.1) degrees. -90 becomes -90 -
                 // 360*floor(-0.2475) = 270. 359.5 gives floor(1.0011) = 1, so it becomes -0.5.
@@ -731,7 +733,7 @@ namespace ALBELOR.AV
                 // Codecs that code fields count two time-base ticks per frame, so the codec time
                 // base is doubled.
                 var ticks = (fd != null && ((fd->props & ffmpeg.AV_CODEC_PROP_FIELDS) != 0)) ? 2 : 1;
-                var cfb = AVRational.Mul(codecfb, new AVRational() { num = (int)ticks, den = 1 });
+                var cfb = AVExtensions.Mul(codecfb, new AVRational() { num = (int)ticks, den = 1 });
 
                 var r = this._AVStream->r_frame_rate;
 

@@ -1,13 +1,18 @@
 #nullable enable
 
+using System;
 using System.Runtime.CompilerServices;
 using FFmpeg.AutoGen;
 using static FFmpeg.AutoGen.ffmpeg;
 
 namespace ALBELOR.AV;
 
-public static unsafe class Lib
+public static unsafe class AVTools
 {
+    public static bool ResultIsEOF(int code) => code == AVERROR_EOF;
+
+    public static bool ResultIsTryAgain(int code) => code == AVERROR(EAGAIN);
+
     public static void MemCopy(byte* dst, byte* src, int length)
     {
         Buffer.MemoryCopy(src, dst, length, length);
@@ -30,5 +35,15 @@ public static unsafe class Lib
         // the buffer.
         av_strerror(error, buf, BufSize);
         return new string((sbyte*)buf);
+    }
+}
+
+public class AVException : Exception
+{
+    public int Code { get; }
+
+    public AVException(int code, string message) : base(message)
+    {
+        Code = code;
     }
 }

@@ -1,5 +1,7 @@
 #nullable enable
 
+using System;
+using System.Drawing;
 using FFmpeg.AutoGen;
 using static FFmpeg.AutoGen.ffmpeg;
 
@@ -20,16 +22,15 @@ public static unsafe class AVExtensions
     {
         if (r.IsValid()) return;
         r.den = 1;
-        r.num = 0;
+        r.num = 1;
     }
     
     public static int CompareTo(this AVRational r, AVRational other) => av_cmp_q(r, other);
     public static long RescaleFrom(this AVRational r, long val, AVRational sourcetimebase) => av_rescale_q(val, sourcetimebase, r);
     public static AVRational Reduce(this AVRational r)
     {
-        // Uses the numerator as the reduction limit, falling back to 1 when it is zero.
-        int d = (int)r.num;
-        av_reduce(&r.num, &r.den, r.num, r.den, d == 0 ? 1 : d);
+        // The limit bounds numerator and denominator alike, so only int.MaxValue keeps the value.
+        av_reduce(&r.num, &r.den, r.num, r.den, int.MaxValue);
         return r;
     }
 
@@ -60,4 +61,35 @@ public static unsafe class AVExtensions
     /// Negative pts, including AV_NOPTS_VALUE, falls back to dts.
     /// </summary>
     public static long TimeStampInUnits(AVPacket *packet) => packet->pts < 0 ? packet->dts : packet->pts;
+
+    /// <summary>
+    /// The largest size within this one that has the shape of ratio; a zero width or height is
+    /// taken from the other side, so 512x0 fitted to 320x240 gives 512x384.
+    /// </summary>
+    public static Size FitToRatio(this Size size, Size ratio)
+    {
+        long w = size.Width, h = size.Height;
+        if (w == 0 || (h != 0 && h * ratio.Width < w * ratio.Height))
+            w = h * ratio.Width / ratio.Height;
+        else
+            h = w * ratio.Height / ratio.Width;
+        return new Size((int)w, (int)h);
+    }
+
+    extension(AVChannelLayout layout)
+    {
+        /// <summary>
+        /// The layout as av_channel_layout_describe writes it, e.g. "stereo" or "5.1(side)".
+        /// </summary>
+        public string FilterText
+        {
+            get
+            {
+                const int BufSize = 256;
+                var buf = stackalloc byte[BufSize];
+                av_channel_layout_describe(&layout, buf, BufSize);
+                return new string((sbyte*)buf);
+            }
+        }
+    }
 }

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using FFmpeg.AutoGen;
-using FFmpeg.AutoGen.Abstractions;
 
 namespace ALBELOR.AV
 {
@@ -494,7 +493,7 @@ namespace ALBELOR.AV
 
                 if (image != null)
                 {
-                    newImage.Overlay(image);
+                    newImage.Overlay(image, 100);
                     image.Dispose();
                 }
 
@@ -533,7 +532,13 @@ namespace ALBELOR.AV
             AudioClockInSeconds = Target.SampleBase.ScaleToDouble(AudioSampleNo);
             AVSamples samples = clip.RenderSamples(AudioClockInSeconds);
             if ((samples == null) || (AudioSampleNo >= AudioSampleStop))
+            {
+                samples?.Dispose();
                 return null;
+            }
+            // The last chunk is cut at AudioSampleStop.
+            if (samples.LengthInUnits > AudioSampleStop - AudioSampleNo)
+                samples.LengthInUnits = AudioSampleStop - AudioSampleNo;
 
             samples.PositionInUnits = AudioSampleNo;
             AudioSampleNo += samples.LengthInUnits;

@@ -1,6 +1,6 @@
 using System.Drawing;
 using Newtonsoft.Json;
-using FFmpeg.AutoGen.Abstractions;
+using FFmpeg.AutoGen;
 
 namespace ALBELOR.AV
 {

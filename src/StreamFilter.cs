@@ -1,6 +1,5 @@
 using System;
 using FFmpeg.AutoGen;
-using FFmpeg.AutoGen.Abstractions;
 using System.Diagnostics;
 
 namespace ALBELOR.AV
@@ -101,6 +100,56 @@ namespace ALBELOR.AV
 
             AVTools.CheckAVError(ffmpeg.avfilter_graph_config(_FilterGraph, null),
                 "cannot config filter graph: " + _GraphDescription, true);
+        }
+
+        private bool _Flushed;
+
+        /// <summary>
+        /// Hands the frame to the graph's input and frees it. Null flushes the graph once, so the
+        /// frames it still holds come out; it returns false when the graph was flushed already.
+        /// </summary>
+        unsafe public bool AddFrame(AVFrame* frame)
+        {
+            if (frame == null)
+            {
+                if (_Flushed)
+                    return false;
+                _Flushed = true;
+            }
+
+            try
+            {
+                AVTools.CheckAVError(ffmpeg.av_buffersrc_add_frame(_InputFilterContext, frame),
+                    "cannot add frame to filter graph: " + _GraphDescription, true);
+            }
+            finally
+            {
+                if (frame != null)
+                    ffmpeg.av_frame_free(&frame);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Returns the next filtered frame in the output's time base, or null when none is ready;
+        /// the end of the graph's output sets EndOfStream.
+        /// </summary>
+        unsafe public AVFrame* Poll()
+        {
+            var frame = ffmpeg.av_frame_alloc();
+            int result = ffmpeg.av_buffersink_get_frame(_OutputFilterContext, frame);
+            if (result >= 0)
+            {
+                frame->time_base = ffmpeg.av_buffersink_get_time_base(_OutputFilterContext);
+                return frame;
+            }
+
+            ffmpeg.av_frame_free(&frame);
+            if (AVTools.ResultIsEOF(result))
+                EndOfStream = true;
+            else if (!AVTools.ResultIsTryAgain(result))
+                AVTools.CheckAVError(result, "cannot get frame from filter graph: " + _GraphDescription, true);
+            return null;
         }
 
         /// <summary>

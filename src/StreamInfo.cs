@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using FFmpeg.AutoGen;
-using FFmpeg.AutoGen.Abstractions;
 using Newtonsoft.Json;
 
 namespace ALBELOR.AV

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using ALBELOR.Sys;
-using FFmpeg.AutoGen.Abstractions;
-using static FFmpeg.AutoGen.Abstractions.ffmpeg;
+using FFmpeg.AutoGen;
+using static FFmpeg.AutoGen.ffmpeg;
 
 namespace ALBELOR.AV;
 
@@ -62,9 +62,10 @@ public unsafe partial class VideoFilter
             };
             // Dictionary is not thread-safe; the lock covers both lookup and insert so two threads
             // cannot add the same key.
+            MapCacheEntry value;
             lock (Maps)
             {
-                if (!Maps.TryGetValue(key, out var value))
+                if (!Maps.TryGetValue(key, out value))
                 {
                     value = key;
                     Maps.Add(key, value);
@@ -255,20 +256,22 @@ public unsafe partial class VideoFilter
     }
 
     /// <summary>
-    /// Walks the whole linesize, padding included, and advances by the source linesize only, so the
-    /// destination must use the same linesize as the source.
+    /// Walks each line up to the smaller linesize, padding included, and advances each frame by its
+    /// own linesize, since frames from the decoder and new ones may be padded differently.
     /// </summary>
     private static void LookupPlane(AVFrame* pSourceFrame, AVFrame* pDestFrame, uint plane, int height, byte* map)
     {
         byte* ptr = pSourceFrame->data[plane];
         byte* ptr2 = pDestFrame->data[plane];
-        int num = pSourceFrame->linesize[plane];
+        int num = Math.Min(pSourceFrame->linesize[plane], pDestFrame->linesize[plane]);
         for (int i = 0; i < height; i++)
         {
             for (int j = 0; j < num; j++)
             {
-                *ptr2++ = map[*ptr++];
+                ptr2[j] = map[ptr[j]];
             }
+            ptr += pSourceFrame->linesize[plane];
+            ptr2 += pDestFrame->linesize[plane];
         }
     }
 
@@ -276,13 +279,15 @@ public unsafe partial class VideoFilter
     {
         byte* ptr = pSourceFrame->data[plane];
         byte* ptr2 = pDestFrame->data[plane];
-        int num = pSourceFrame->linesize[plane];
+        int num = Math.Min(pSourceFrame->linesize[plane], pDestFrame->linesize[plane]);
         for (int i = 0; i < height; i++)
         {
             for (int j = 0; j < num; j++)
             {
-                *ptr2++ = map[*ptr++];
+                ptr2[j] = map[ptr[j]];
             }
+            ptr += pSourceFrame->linesize[plane];
+            ptr2 += pDestFrame->linesize[plane];
         }
     }
 

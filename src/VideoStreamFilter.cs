@@ -1,5 +1,5 @@
-using FFmpeg.AutoGen.Abstractions;
-using static FFmpeg.AutoGen.Abstractions.ffmpeg;
+using FFmpeg.AutoGen;
+using static FFmpeg.AutoGen.ffmpeg;
 
 namespace ALBELOR.AV;
 

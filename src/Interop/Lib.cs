@@ -1,4 +1,4 @@
-using FFmpeg.AutoGen.Bindings.DynamicallyLinked;
+using FFmpeg.AutoGen;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -195,7 +195,8 @@ namespace ALBELOR.AV.Interop
                 if (_Instance != null)
                     return;
 
-                DynamicallyLinkedBindings.Initialize();
+                ffmpeg.RootPath = string.Empty;
+                DynamicallyLoadedBindings.Initialize();
                 // Layouts are checked before the instance is published, so a mismatch throws and
                 // leaves Initialized false.
                 CheckPointerOffsets();
@@ -208,9 +209,9 @@ namespace ALBELOR.AV.Interop
         /// for example, a field at marshal offset 24 whose pointer is base+24 passes, and any
         /// difference throws.
         /// </summary>
-        static void CheckOffsetOfPointer(FFmpeg.AutoGen.Abstractions.AVCodecContext* context, void* fieldPtr, string fieldName)
+        static void CheckOffsetOfPointer(FFmpeg.AutoGen.AVCodecContext* context, void* fieldPtr, string fieldName)
 		{
-			Type type = typeof(FFmpeg.AutoGen.Abstractions.AVCodecContext);
+			Type type = typeof(FFmpeg.AutoGen.AVCodecContext);
 			int marshalOffset = Marshal.OffsetOf(type, fieldName).ToInt32();
 			int ptrOffset = (int)(new IntPtr(fieldPtr).ToInt64() - new IntPtr(context).ToInt64());
 			string info = type.Name + "." + fieldName + " marshalOffset:" + marshalOffset + " ptrOffset:" + ptrOffset;

@@ -1,0 +1,42 @@
+using System;
+using FFmpeg.AutoGen;
+
+namespace ALBELOR.AV
+{
+    /// <summary>
+    /// A chunk without data that only marks a position, for comparing positions of chunks.
+    /// </summary>
+    public class PositionChunk : IChunk
+    {
+        public long LengthInUnits { get; set; }
+        public long PositionInUnits { get; set; }
+        public AVRational TimeBase { get; }
+        public string Info { get; set; }
+        public DateTime WallClock { get; set; }
+
+        public PositionChunk(long positionInUnits, AVRational timeBase)
+        {
+            PositionInUnits = positionInUnits;
+            TimeBase = timeBase;
+        }
+
+        public double PositionInSeconds
+        {
+            get { return TimeBase.ScaleToDouble(PositionInUnits); }
+            set { PositionInUnits = TimeBase.ScaleFromDouble(value); }
+        }
+
+        public IChunk Clone() => (IChunk)MemberwiseClone();
+
+        public int ComparePositionTo(IChunk other)
+        {
+            var p = this.PositionInUnits * this.TimeBase.num * other.TimeBase.den;
+            var p2 = other.PositionInUnits * other.TimeBase.num * this.TimeBase.den;
+            return p.CompareTo(p2);
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+}
