@@ -295,9 +295,9 @@ namespace ALBELOR.AV
 
             if (time <= 0)
             {
-                // At or before zero the lower bound is used as the target, so the seek lands on
-                // the earliest position in the file.
-                pos = long.MinValue;
+                // At or before zero the stream's first position is the target, so the seek lands
+                // on the earliest position in the file (long.MinValue overflows in demuxers).
+                pos = ms.FirstPositionOffset;
             }
 
             // The window is open below and capped at pos, so the demuxer picks a point at or
@@ -435,7 +435,7 @@ namespace ALBELOR.AV
 
                 // Reads forward from the earlier position until a chunk's end reaches the wanted
                 // time. For example, with a wanted time of 90 units, a chunk at 80 with length 5
-                // ends at 85 and is skipped.
+                // ends at 85 and is skipped, and so is one at 85 that ends at 90.
                 while (chunk != null)
                 {
                     if (++sc > 500)
@@ -446,7 +446,7 @@ namespace ALBELOR.AV
                     long begin = chunk.TimeBase.ScaleFromDouble(clock);
                     long end = chunk.PositionInUnits + chunk.LengthInUnits;
 
-                    if (begin <= end)
+                    if (begin < end)
                     {
                         break;
                     }
@@ -961,10 +961,15 @@ namespace ALBELOR.AV
                         Packet p = null;
                         foreach (DecodeStream s in DecodeStreams)
                         {
-                            IChunk f = s.DecodeChunk();
-                            if (f != null)
+                            // Chunks that the stream's selector turns down are dropped.
+                            IChunk f;
+                            while ((f = s.DecodeChunk()) != null)
                             {
-                                return f;
+                                if (s.Selector == null || s.Selector(f))
+                                {
+                                    return f;
+                                }
+                                f.Dispose();
                             }
                         }
 

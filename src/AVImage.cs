@@ -178,6 +178,7 @@ namespace ALBELOR.AV {
 		public AVImage(AVFrame* frame) : this() {
 			Frame = frame;
 			Size = new Size(frame->width, frame->height);
+			LengthInUnits = frame->duration; // a decoded picture lasts until the next one
 			if (!this.TimeBase.IsValid())
 				Debug.WriteLine("warning about invalid timebase for frame into avimage");
 		}

@@ -16,6 +16,9 @@ public class Media
     {
         ["a.mp4"] = "-f lavfi -i testsrc2=size=320x240:rate=25 -f lavfi -i sine=frequency=440:sample_rate=44100 -t 4 -c:v libx264 -pix_fmt yuv420p -c:a aac",
         ["b.avi"] = "-f lavfi -i testsrc2=size=320x240:rate=25 -f lavfi -i sine=frequency=880:sample_rate=44100 -t 3 -c:v mjpeg -c:a pcm_s16le",
+        ["c.mkv"] = "-f lavfi -i testsrc2=size=320x240:rate=25 -t 2 -c:v mpeg2video -flags +ildct+ilme",
+        ["rot.mp4"] = "-display_rotation 180 -i {a.mp4} -c copy",
+        ["nosar.mp4"] = "-f lavfi -i testsrc2=size=320x240:rate=25 -t 1 -vf setsar=0 -c:v libx264 -pix_fmt yuv420p",
     };
 
     [OneTimeSetUp]
@@ -30,7 +33,12 @@ public class Media
     {
         var path = Path.Combine(Dir, name);
         if (!File.Exists(path))
-            Run("ffmpeg", $"-y -v error {Recipes[name]} \"{path}\"");
+        {
+            var recipe = Recipes[name];
+            foreach (var input in Recipes.Keys.Where(k => recipe.Contains("{" + k + "}")).ToList())
+                recipe = recipe.Replace("{" + input + "}", Get(input));
+            Run("ffmpeg", $"-y -v error {recipe} \"{path}\"");
+        }
         return path;
     }
 
@@ -45,13 +53,42 @@ public class Media
     /// <summary>Runs one of FFmpeg's programs and returns what it printed.</summary>
     public static string Run(string program, string arguments)
     {
+        var (output, error) = RunBytes(program, arguments);
+        return System.Text.Encoding.UTF8.GetString(output) + error;
+    }
+
+    static (byte[], string) RunBytes(string program, string arguments)
+    {
         var psi = new ProcessStartInfo(FFmpegBin + program, arguments) { RedirectStandardOutput = true, RedirectStandardError = true };
         using var p = Process.Start(psi)!;
         var stderr = p.StandardError.ReadToEndAsync();
-        var output = p.StandardOutput.ReadToEnd();
+        var output = new MemoryStream();
+        p.StandardOutput.BaseStream.CopyTo(output);
         p.WaitForExit();
         if (p.ExitCode != 0)
             throw new Exception($"{program} {arguments}: {stderr.Result}");
-        return output + stderr.Result;
+        return (output.ToArray(), stderr.Result);
     }
+
+    /// <summary>
+    /// The luma of each frame of a file as FFmpeg's own program decodes it, after the filters vf.
+    /// </summary>
+    public static List<byte[]> ReferenceLuma(string path, int width, int height, string vf = "null")
+    {
+        var (raw, _) = RunBytes("ffmpeg", $"-v error -i \"{path}\" -vf {vf},scale={width}:{height},format=yuv420p -f rawvideo -");
+        return raw.Chunk(width * height * 3 / 2).Select(f => f[..(width * height)]).ToList();
+    }
+
+    /// <summary>The visible luma of an image, line by line.</summary>
+    public static unsafe byte[] Luma(AVImage image)
+    {
+        var w = image.Size.Width;
+        var luma = new byte[w * image.Size.Height];
+        for (int y = 0; y < image.Size.Height; y++)
+            new ReadOnlySpan<byte>(image.Frame->data[0] + y * image.Frame->linesize[0], w).CopyTo(luma.AsSpan(y * w));
+        return luma;
+    }
+
+    /// <summary>The mean absolute difference of two pictures' values.</summary>
+    public static double Diff(byte[] a, byte[] b) => a.Zip(b, (x, y) => Math.Abs(x - y)).Average();
 }
