@@ -882,11 +882,11 @@ namespace ALBELOR.AV
             {
                 // Motion analysis runs on the unscaled frames.
                 s = null; // do not scale twice
-                v = "vidstabdetect=result=\"" + this.VidStabTransformFilePath + "\"";
+                v = "vidstabdetect=result='" + this.VidStabTransformFilePath + "'";
             }
             else if (HasFlag(AVDecoder.Flags.VidstabTransform))
             {
-                v = "vidstabtransform=input=\"" + this.VidStabTransformFilePath + "\"";
+                v = "vidstabtransform=input='" + this.VidStabTransformFilePath + "'";
             }
 
             var filter = DecodeStream.BuildFilterGraph(d, t, v, s, vd, p);
