@@ -1161,9 +1161,7 @@ namespace ALBELOR.AV
                 if (si.Index == packetStreamIndex)
                 {
                     long units = AVExtensions.TimeStampInUnits(packet);
-                    // A packet marked for discarding (such as audio priming) is never shown, so it
-                    // does not move the zero point.
-                    if (units == ffmpeg.AV_NOPTS_VALUE || si.MinPTS <= units || (packet->flags & ffmpeg.AV_PKT_FLAG_DISCARD) != 0)
+                    if (units == ffmpeg.AV_NOPTS_VALUE || si.MinPTS <= (units += SkippedUnits(packet, si.AVStream)))
                     {
                         break;
                     }
@@ -1183,6 +1181,21 @@ namespace ALBELOR.AV
                     return;
                 }
             }
+        }
+
+        /// <summary>
+        /// The samples that the decoder drops from the start of this packet (mp3 and aac priming),
+        /// in stream units: they are never shown, so they do not move the zero point.
+        /// </summary>
+        static long SkippedUnits(AVPacket* packet, AVStream* stream)
+        {
+            ulong size;
+            byte* skip = ffmpeg.av_packet_get_side_data(packet, AVPacketSideDataType.AV_PKT_DATA_SKIP_SAMPLES, &size);
+            if (skip == null || size < 4 || stream == null || stream->codecpar->sample_rate <= 0)
+            {
+                return 0;
+            }
+            return ffmpeg.av_rescale_q(*(uint*)skip, new AVRational { num = 1, den = stream->codecpar->sample_rate }, stream->time_base);
         }
 
         public Packet DequeuePacket()

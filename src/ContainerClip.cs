@@ -266,6 +266,11 @@ namespace ALBELOR.AV
 
 				if (Start > clock && Start < contentstart)
 					contentstart = Start;
+
+				// an effect or clip that stops before also bounds the chunk, so effects stay in their span
+				double Stop = clip.StopInParent;
+				if (Stop > clock && Stop < contentstart)
+					contentstart = Stop;
 			}
 
 			double maxlength = contentstart - clock;

@@ -135,6 +135,8 @@ namespace ALBELOR.AV
 			_TimeBase = _AVStream->time_base;
 
 			// ffmepg says to be safe, always reset timebase to stream... once tried to alter it for different external fps, but that didnt work
+			// The decoder needs it to time frames it trims (mp3 and aac priming).
+			_CodecCtx->pkt_timebase = _TimeBase;
 
 			_ = avcodec_open2(_CodecCtx, _Codec, null);
 

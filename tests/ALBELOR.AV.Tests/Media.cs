@@ -18,6 +18,11 @@ public class Media
         ["b.avi"] = "-f lavfi -i testsrc2=size=320x240:rate=25 -f lavfi -i sine=frequency=880:sample_rate=44100 -t 3 -c:v mjpeg -c:a pcm_s16le",
         ["c.mkv"] = "-f lavfi -i testsrc2=size=320x240:rate=25 -t 2 -c:v mpeg2video -flags +ildct+ilme",
         ["rot.mp4"] = "-display_rotation 180 -i {a.mp4} -c copy",
+        ["tone.mp3"] = "-f lavfi -i sine=frequency=440:sample_rate=44100 -t 2 -ac 1",
+        ["tone.m4a"] = "-f lavfi -i sine=frequency=440:sample_rate=44100 -t 2 -ac 1 -c:a aac",
+        ["tone.wav"] = "-f lavfi -i sine=frequency=440:sample_rate=48000 -t 2 -ac 2",
+        ["tone880.wav"] = "-f lavfi -i sine=frequency=880:sample_rate=48000 -t 2 -ac 2",
+        ["tone.ac3"] = "-f lavfi -i sine=frequency=440:sample_rate=48000 -t 2 -af pan=5.1|c0=c0|c1=c0|c2=c0|c3=c0|c4=c0|c5=c0 -c:a ac3",
         ["nosar.mp4"] = "-f lavfi -i testsrc2=size=320x240:rate=25 -t 1 -vf setsar=0 -c:v libx264 -pix_fmt yuv420p",
     };
 
