@@ -344,6 +344,7 @@ namespace ALBELOR.AV
                 codecCtx->flags |= ffmpeg.AV_CODEC_FLAG_GLOBAL_HEADER;
             }
 
+
             AVDictionary* options = null;
 
             if (codecId != AVCodecID.AV_CODEC_ID_H264)
@@ -378,6 +379,13 @@ namespace ALBELOR.AV
 
                 // Options are set on the H264 encoder's private data; an unknown key or a bad
                 // value throws.
+                // A raw stream has no header of its own, so the global headers are also repeated
+                // in-band, or the file cannot be decoded.
+                if (Target.ForceGlobalHeader)
+                {
+                    AVTools.CheckAVError(ffmpeg.av_opt_set(codecCtx->priv_data, "x264-params", "repeat-headers=1", 0), "cannot repeat headers", true);
+                }
+
                 if (_Target.Options != null)
                 {
                     foreach (var kv in _Target.Options)
@@ -839,6 +847,12 @@ namespace ALBELOR.AV
                     
                     AVTools.CheckAVError(ret, Info + ": error receiving video packet", true);
 
+                    // Some encoders (libx264) leave the duration out; the muxer needs it for the
+                    // last frame.
+                    if (packet->duration <= 0)
+                    {
+                        packet->duration = videoCodecContext->time_base.RescaleFrom(1, _Target.FrameBase);
+                    }
                     ffmpeg.av_packet_rescale_ts(packet, videoCodecContext->time_base, outputVideoStream->time_base);
                     packet->stream_index = outputVideoStream->index;
                     if (OnPacketEncoded != null)
@@ -879,6 +893,9 @@ namespace ALBELOR.AV
                 frame->pts = _VideoCodecContext->time_base.RescaleFrom(NextFrameNo, _Target.FrameBase);
             }
 
+            // Each frame lasts one frame of the target; a decoded picture carries its source's
+            // duration, in the source's time base.
+            frame->duration = _VideoCodecContext->time_base.RescaleFrom(1, _Target.FrameBase);
             NextFrameNo++;
         }
 

@@ -139,7 +139,8 @@ namespace ALBELOR.AV
                 return null;
             }
 
-            if (_CurrentChunk == null)
+            var seeked = _CurrentChunk == null;
+            if (seeked)
             {
                 if (!InitialSeek(clock))
                 {
@@ -150,8 +151,9 @@ namespace ALBELOR.AV
             var sampleclock = this.GetErrorAdjustedClockInUnits(clock);
 
             // snr tracks the position just after the last samples delivered, used to tolerate
-            // overlapping chunks.
-            var snr = this._CurrentChunk.PositionInUnits;
+            // overlapping chunks. Right after the initial seek nothing is delivered yet, so a first
+            // chunk that starts after the clock leaves a gap that is bridged like any other.
+            var snr = seeked ? Math.Min(sampleclock, this._CurrentChunk.PositionInUnits) : this._CurrentChunk.PositionInUnits;
 
             while (true)
             {

@@ -12,17 +12,17 @@ public unsafe class AudioTests
     {
         var layout = new AVChannelLayout();
         ffmpeg.av_channel_layout_from_string(&layout, "stereo");
-        using var decoder = new AVDecoder(path, null, StreamFlags.All, AVDecoder.Flags.ThrowOnError, AVPixelFormat.AV_PIX_FMT_NONE, default,
+        using var decoder = new AVDecoder(path, null, StreamFlags.Audio, AVDecoder.Flags.ThrowOnError, AVPixelFormat.AV_PIX_FMT_NONE, default,
             AVSampleFormat.AV_SAMPLE_FMT_S16, 48000, &layout);
         Assert.That(decoder.AudioTimeBase.IsSameAs(SampleBase));
         var all = new List<short>();
-        long next = 0;
+        long next = -1;
         DecodingTests.ReadAll(decoder, c =>
         {
             var s = (AVSamples)c;
             Assert.That((s.SampleRate, s.ChannelsPerSample, s.SampleFormat), Is.EqualTo((48000, 2, AVSampleFormat.AV_SAMPLE_FMT_S16)));
             Assert.That(s.TimeBase.IsSameAs(SampleBase));
-            Assert.That(s.PositionInUnits, Is.EqualTo(next).Within(2));
+            Assert.That(s.PositionInUnits, next < 0 ? Is.InRange(0, 200) : Is.EqualTo(next).Within(48)); // webm times are in ms
             next = s.PositionInUnits + s.LengthInUnits;
             all.AddRange(new ReadOnlySpan<short>(s.Samples, (int)s.LengthInUnits * 2).ToArray());
         });

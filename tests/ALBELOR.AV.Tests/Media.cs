@@ -23,6 +23,7 @@ public class Media
         ["tone.wav"] = "-f lavfi -i sine=frequency=440:sample_rate=48000 -t 2 -ac 2",
         ["tone880.wav"] = "-f lavfi -i sine=frequency=880:sample_rate=48000 -t 2 -ac 2",
         ["tone.ac3"] = "-f lavfi -i sine=frequency=440:sample_rate=48000 -t 2 -af pan=5.1|c0=c0|c1=c0|c2=c0|c3=c0|c4=c0|c5=c0 -c:a ac3",
+        ["cam.mp4"] = "-f lavfi -i testsrc2=size=320x240:rate=25 -t 4 -c:v libx264 -bf 0 -g 25 -pix_fmt yuv420p",
         ["nosar.mp4"] = "-f lavfi -i testsrc2=size=320x240:rate=25 -t 1 -vf setsar=0 -c:v libx264 -pix_fmt yuv420p",
     };
 
@@ -83,6 +84,13 @@ public class Media
         var (raw, _) = RunBytes("ffmpeg", $"-v error -i \"{path}\" -vf {vf},scale={width}:{height},format=yuv420p -f rawvideo -");
         return raw.Chunk(width * height * 3 / 2).Select(f => f[..(width * height)]).ToList();
     }
+
+    /// <summary>The streams of a file as ffprobe reads them, decoding each to count its frames.</summary>
+    public static List<Dictionary<string, string>> Probe(string path) =>
+        Run("ffprobe", $"-v error -count_frames -show_entries stream=index,codec_name,width,height,avg_frame_rate,nb_read_frames -of compact \"{path}\"")
+            .Split('\n').Where(l => l.Contains("stream|"))
+            .Select(l => l.Split('|').Select(kv => kv.Split('=')).Where(kv => kv.Length == 2).ToDictionary(kv => kv[0], kv => kv[1]))
+            .DistinctBy(s => s["index"]).ToList();
 
     /// <summary>The visible luma of an image, line by line.</summary>
     public static unsafe byte[] Luma(AVImage image)
