@@ -991,7 +991,7 @@ namespace ALBELOR.AV
         {
             // A null packet flushes the interleaving queue, and a null av_write_frame flushes the
             // muxer, which ends the current fragment in frag_custom mode.
-            WriteEncodedPacket(null);
+            AVTools.CheckAVError(ffmpeg.av_interleaved_write_frame(_FormatContext, null), $"{Info}: error flushing", true);
             ffmpeg.av_write_frame(_FormatContext, null);
         }
 
