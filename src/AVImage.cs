@@ -240,8 +240,9 @@ namespace ALBELOR.AV {
 
 		internal void Overlay(AVImage overlay, int alpha) {
 			var r = new Rectangle(overlay.Location, overlay.Size);
-			// The overlay is skipped silently unless it lies fully inside this image.
-			if (r.Left < 0 || r.Right > Size.Width || r.Top < 0 || r.Bottom > Size.Height)
+			// VideoFilter.Overlay clips the overlay to this image (a cropped picture reaches past
+			// its edges); one that lies wholly outside is skipped.
+			if (!r.IntersectsWith(new Rectangle(Point.Empty, Size)))
 				return;
 			VideoFilter.Overlay(this.Frame, overlay.Frame, this.Frame, overlay.Size.Width, overlay.Size.Height, overlay.Location.X, overlay.Location.Y, alpha);
 		}

@@ -207,8 +207,8 @@ namespace ALBELOR.AV
 			// The tables are rebuilt every frame because auto white and auto gain can change the
 			// parameters.
 			MakeGammaLUT();
-			// The lookup writes back into src; dst is not written.
-			VideoFilter.Lookup(src, src, src_height, LUT_Y, LUT_U, LUT_V);
+			// dst may be src itself.
+			VideoFilter.Lookup(src, dst, src_height, LUT_Y, LUT_U, LUT_V);
 
 		}
 

@@ -148,6 +148,9 @@ public class RenderTests
         Assert.That(early.Error, Is.Null);
         Assert.That(early.PercentCompleted, Is.InRange(1, 99));
         Assert.That(int.Parse(Media.Probe(stopped)[0]["nb_read_frames"]), Is.InRange(1, 99));
+
+        var empty = new Renderer(new TestRunner(), () => new ContainerClip(), target, () => new AVEncoder(Media.Output("empty.mp4"), target));
+        Assert.That(empty.Run(), empty.Error);
     }
 
     [Test]
