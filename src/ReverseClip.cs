@@ -18,22 +18,28 @@ namespace ALBELOR.AV
         {}
 
         /// <summary>
+        /// The start of the child's last unit (frame or sample) of TimeBase: the last moment that
+        /// still renders.
+        /// </summary>
+        private double Last => Length - (TimeBase.IsValid() ? TimeBase.ScaleToDouble(1) : 0);
+
+        /// <summary>
         /// Mirrors within the span: a child clock of 0 maps to the parent end, and a child clock of
-        /// Length maps to StartInParent.
+        /// Last maps to StartInParent.
         /// </summary>
         public override double ClipToParent(double childClock)
         {
-            return StartInParent + Length - childClock;
+            return StartInParent + Last - childClock;
         }
 
 
         /// <summary>
-        /// Inverse of ClipToParent; parent clock StartInParent gives Length, the last moment of the
+        /// Inverse of ClipToParent; parent clock StartInParent gives Last, the last frame of the
         /// child.
         /// </summary>
         public override double ParentToClip(double parentClock)
         {
-            return Length - (parentClock - StartInParent);
+            return Last - (parentClock - StartInParent);
         }
     }
 }

@@ -104,8 +104,8 @@ public class ClipTests
 
         using var reverse = new ContainerClip(new ReverseClip(Video()));
         Prepare(reverse, new Size(320, 240));
-        foreach (var k in new[] { 1, 2, 50, 99 })
-            Assert.That(Media.Diff(LumaAt(reverse, k * 0.04), Frames[100 - k]), Is.EqualTo(0), $"reverse {k}");
+        foreach (var k in new[] { 0, 1, 50, 99 })
+            Assert.That(Media.Diff(LumaAt(reverse, k * 0.04), Frames[99 - k]), Is.EqualTo(0), $"reverse {k}");
 
         using var slow = new ContainerClip(new RateAdapterClip(Video()));
         var rate = (RateAdapterClip)slow.Find(c => c is RateAdapterClip);
