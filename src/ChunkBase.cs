@@ -31,10 +31,15 @@ namespace ALBELOR.AV
         /// <returns></returns>
         public int ComparePositionTo(IChunk other)
         {
+            return ComparePositions(this, other);
+        }
+
+        public static int ComparePositions(IChunk a, IChunk b)
+        {
             // Cross-multiplying avoids floating point: with time bases 1/25 and 1/48000, positions
             // 1 and 1920 compare equal as 48000 against 48000; large positions can overflow long.
-            var p = this.PositionInUnits * this.TimeBase.num * other.TimeBase.den;
-            var p2 = other.PositionInUnits * other.TimeBase.num * this.TimeBase.den;
+            var p = a.PositionInUnits * a.TimeBase.num * b.TimeBase.den;
+            var p2 = b.PositionInUnits * b.TimeBase.num * a.TimeBase.den;
             return p.CompareTo(p2);
         }
 

@@ -28,12 +28,7 @@ namespace ALBELOR.AV
 
         public IChunk Clone() => (IChunk)MemberwiseClone();
 
-        public int ComparePositionTo(IChunk other)
-        {
-            var p = this.PositionInUnits * this.TimeBase.num * other.TimeBase.den;
-            var p2 = other.PositionInUnits * other.TimeBase.num * this.TimeBase.den;
-            return p.CompareTo(p2);
-        }
+        public int ComparePositionTo(IChunk other) => ChunkBase.ComparePositions(this, other);
 
         public void Dispose()
         {
