@@ -74,7 +74,8 @@ namespace ALBELOR.AV {
 		int ReadPacket(void* opaque, byte* buf, int buf_size) {
 			try {
 				int result = _AVStream.Read(buf, buf_size);
-				return result;
+				// FFmpeg takes the end of a custom input only as AVERROR_EOF.
+				return result == 0 && buf_size > 0 ? ffmpeg.AVERROR_EOF : result;
 			}
 			catch (Exception ex) {
 				Trace.WriteLine($"error reading {buf_size} bytes from avstream: {ex.Message}");

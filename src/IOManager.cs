@@ -43,10 +43,10 @@ namespace ALBELOR.AV {
 				var er = ffmpeg.avformat_open_input(&pFormatContext, (string)null, null, &options);
 				if (options != null)
 					ffmpeg.av_dict_free(&options);
-				AVTools.CheckAVError(er, "Cannot open input from iomanager");
 				// avformat_open_input may replace or free the context, so the pointer is stored
-				// back only after the call.
+				// back after the call and before the check, so that Dispose sees a freed one as null.
 				FormatContext = pFormatContext;
+				AVTools.CheckAVError(er, "Cannot open input from iomanager");
 				break;
 			case IOModes.Write:
 				InitFormatContext();

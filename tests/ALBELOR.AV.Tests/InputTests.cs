@@ -29,6 +29,29 @@ public unsafe class InputTests
     }
 
     [Test]
+    public void StreamInputEndsWhereTheFileEnds()
+    {
+        foreach (var name in new[] { "b.avi", "c.mkv" })
+        {
+            var path = Media.Get(name);
+            var read = Task.Run(() =>
+            {
+                using var byPath = Open(path, streams: StreamFlags.All);
+                using var file = File.OpenRead(path);
+                using var byStream = Open(null, streams: StreamFlags.All, manager: new IOManager(IOModes.Read, _ => new AVStreamMapper(file)));
+                return (ReadAll(byPath), ReadAll(byStream));
+            });
+            Assert.That(read.Wait(TimeSpan.FromSeconds(20)), $"{name}: ReadAndDecode did not end");
+            Assert.That(read.Result.Item2, Is.EqualTo(read.Result.Item1).And.GreaterThan(40), name);
+        }
+
+        using var noMedia = new AVMemoryStream(System.Text.Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("no media here ", 300))));
+        Assert.Throws<AVException>(() => Open(null, manager: new IOManager(IOModes.Read, _ => new AVReadMemoryStream(noMedia))));
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+    }
+
+    [Test]
     public void ReadPacketsAndTheirClocks()
     {
         using var decoder = Open(Media.Get("a.mp4"), streams: StreamFlags.All);
