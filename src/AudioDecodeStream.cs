@@ -13,6 +13,10 @@ namespace ALBELOR.AV
 
         private AVChannelLayout _CorrectedChannelLayout;
 
+        // Where the chunk before ends, in OutputTimeBase; long.MinValue when nothing came since
+        // the filter was built (the start or a seek).
+        private long _NextPosition = long.MinValue;
+
         /// <summary>
         /// Decodes to sampleFormat, sampleRate and channelLayout; NONE, 0 or null keep what the
         /// stream has. The layout is copied, so the caller's may live on its stack.
@@ -36,6 +40,7 @@ namespace ALBELOR.AV
         /// </summary>
         protected override void InitFilter(AVFrame* frame)
         {
+            _NextPosition = long.MinValue;
             var graph = $"aresample={_SampleRate}, aformat=sample_fmts={ffmpeg.av_get_sample_fmt_name(_SampleFormat)}:sample_rates={_SampleRate}:channel_layouts={(*_ChannelLayout).FilterText}";
             fixed (AVChannelLayout* layout = &_CorrectedChannelLayout)
             {
@@ -146,6 +151,12 @@ namespace ALBELOR.AV
             // A null frame means nothing more was decoded, and null is returned to the caller.
             if (frame != null)
             {
+                // Positions rounded to a coarse stream time base (Matroska counts milliseconds)
+                // stray from the running count; one within that rounding of the end of the chunk
+                // before follows on from it.
+                if (_NextPosition != long.MinValue && Math.Abs(frame->pts - _NextPosition) <= ffmpeg.av_rescale_q_rnd(1, TimeBase, frame->time_base, AVRounding.AV_ROUND_UP))
+                    frame->pts = _NextPosition;
+                _NextPosition = frame->pts + frame->nb_samples;
                 // Each decoded frame is wrapped in a new AVSamples chunk.
                 IChunk sample = new AVSamples(frame);
                 return sample;

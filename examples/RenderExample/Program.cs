@@ -25,6 +25,8 @@ foreach (var path in files.Skip(1))
     first ??= clip.Find(c => c is AVStreamClip) is AVStreamClip s ? s.RawClip : null;
     timeline.Append(clip, 0.5);
 }
+// silence under the whole timeline, so that audio goes on past a file without it
+timeline.AddSilence();
 new FadeVideo(timeline, 1, FadeVideo.FaderTypes.FromBlack);
 new FadeVideo(timeline, 1, FadeVideo.FaderTypes.ToBlack);
 timeline.AudioFade(0, 1, 0, 100);

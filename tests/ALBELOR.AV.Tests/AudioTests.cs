@@ -8,7 +8,7 @@ public unsafe class AudioTests
     internal static readonly AVRational SampleBase = new AVRational { num = 1, den = 48000 };
 
     /// <summary>Every sample of the file's audio, decoded to 48000 Hz 16-bit stereo.</summary>
-    internal static short[] Decode(string path)
+    internal static short[] Decode(string path, List<long> positions = null)
     {
         var layout = new AVChannelLayout();
         ffmpeg.av_channel_layout_from_string(&layout, "stereo");
@@ -22,8 +22,9 @@ public unsafe class AudioTests
             var s = (AVSamples)c;
             Assert.That((s.SampleRate, s.ChannelsPerSample, s.SampleFormat), Is.EqualTo((48000, 2, AVSampleFormat.AV_SAMPLE_FMT_S16)));
             Assert.That(s.TimeBase.IsSameAs(SampleBase));
-            Assert.That(s.PositionInUnits, next < 0 ? Is.InRange(0, 200) : Is.EqualTo(next).Within(48)); // webm times are in ms
+            Assert.That(s.PositionInUnits, next < 0 ? Is.InRange(0, 200) : Is.EqualTo(next));
             next = s.PositionInUnits + s.LengthInUnits;
+            positions?.Add(s.PositionInUnits);
             all.AddRange(new ReadOnlySpan<short>(s.Samples, (int)s.LengthInUnits * 2).ToArray());
         });
         return all.ToArray();
@@ -73,16 +74,21 @@ public unsafe class AudioTests
         Assert.That(right.peak, Is.EqualTo(peak).Within(peak / 20));
     }
 
-    [TestCase("tone.mp3")]
-    [TestCase("tone.ac3")]
-    public void TimelineAudioJoinsWithoutGapOrRepeat(string name)
+    [TestCase("tone.mp3", 440)]
+    [TestCase("tone.ac3", 440)]
+    [TestCase("tone.webm", 370)]
+    [TestCase("tone.mkv", 450)] // Matroska times are in ms, rounded off the running sample count
+    public void TimelineAudioJoinsWithoutGapOrRepeat(string name, int tone)
     {
-        var decoded = Decode(Media.Get(name));
+        var positions = new List<long>();
+        var decoded = Decode(Media.Get(name), positions);
         using var clip = new AVClip(Media.Get(name));
-        var rendered = Render(clip);
+        // the timeline's clock 0 lies before the first decoded sample (vorbis starts at 144) by this
+        var rendered = Render(clip).Skip(2 * (int)positions[0]).ToArray();
         Assert.That(rendered.Length, Is.EqualTo(decoded.Length).Within(2 * 1200));
         var common = Math.Min(rendered.Length, decoded.Length) - 4800;
         Assert.That(rendered.Take(common), Is.EqualTo(decoded.Take(common)));
+        Assert.That(Measure(rendered, 0.2, 1.3).hz, Is.EqualTo(tone).Within(1));
     }
 
     static double Peak(short[] stereo, double start, double stop) => Measure(stereo, start, stop).peak;

@@ -22,8 +22,12 @@ public class Media
         ["tone.m4a"] = "-f lavfi -i sine=frequency=440:sample_rate=44100 -t 2 -ac 1 -c:a aac",
         ["tone.wav"] = "-f lavfi -i sine=frequency=440:sample_rate=48000 -t 2 -ac 2",
         ["tone880.wav"] = "-f lavfi -i sine=frequency=880:sample_rate=48000 -t 2 -ac 2",
+        ["tone.webm"] = "-f lavfi -i sine=frequency=370:sample_rate=48000 -t 2 -ac 2 -c:a libvorbis",
+        ["tone.mkv"] = "-f lavfi -i sine=frequency=450:sample_rate=44100 -t 1.5 -c:a pcm_s16le",
         ["tone.ac3"] = "-f lavfi -i sine=frequency=440:sample_rate=48000 -t 2 -af pan=5.1|c0=c0|c1=c0|c2=c0|c3=c0|c4=c0|c5=c0 -c:a ac3",
         ["cam.mp4"] = "-f lavfi -i testsrc2=size=320x240:rate=25 -t 4 -c:v libx264 -bf 0 -g 25 -pix_fmt yuv420p",
+        ["wide.mp4"] = "-f lavfi -i color=c=white:size=320x180:rate=25 -t 2 -c:v libx264 -pix_fmt yuv420p",
+        ["narrow.mp4"] = "-f lavfi -i color=c=black:size=240x180:rate=25 -t 2 -c:v libx264 -pix_fmt yuv420p",
         ["nosar.mp4"] = "-f lavfi -i testsrc2=size=320x240:rate=25 -t 1 -vf setsar=0 -c:v libx264 -pix_fmt yuv420p",
     };
 
