@@ -1047,10 +1047,11 @@ namespace ALBELOR.AV
                     Trace.WriteLine($"{Info} writepacket pts:{ap->pts} dts:{ap->dts} dur:{ap->duration} tb:{sourceTimeBase} " +
                                     $"=> pts:{dap->pts} dts:{dap->dts} dur:{dap->duration} tb:{destTimeBase}");
                 }
+                // This returns the pts after rescaling, in the video stream time base, taken
+                // before the muxer resets the packet.
+                var pts = dap->pts;
                 WriteEncodedPacket(dap);
-
-                // This returns the pts after rescaling, in the video stream time base.
-                return dap->pts;
+                return pts;
             }
             finally
             {

@@ -30,6 +30,14 @@ namespace ALBELOR.AV
 
             int percent = this.ClockInPercent(clock);
 
+            // B of another size or place is laid over the destination, prefilled from A, at its
+            // place relative to A, weighed by the percent.
+            if (imageA.Size != imageB.Size || imageA.Location != imageB.Location)
+            {
+                VideoFilter.Overlay(imageC.Frame, imageB.Frame, imageC.Frame, imageB.Size.Width, imageB.Size.Height, imageB.Location.X - imageA.Location.X, imageB.Location.Y - imageA.Location.Y, percent);
+                return;
+            }
+
             // Mismatched formats are only traced; blending still goes ahead using A's size.
             if (IsNotCompatible(imageA.PixelFormat, imageB.PixelFormat))
                 Trace.WriteLine($"A:{imageA.PixelFormat} B:{imageB.PixelFormat}");

@@ -238,8 +238,8 @@ namespace ALBELOR.AV
 				oi = i * 8;
 				switch (Levels)
 				{
-					case LevelAdjust.PC2TV: oi = (oi - 128) * 76309 / 65536 + 4; break;
-					case LevelAdjust.TV2PC: case LevelAdjust.TV2PCY: oi = oi * 65536 / 76309 + 128 + 4; break;
+					case LevelAdjust.TV2PC: case LevelAdjust.TV2PCY: oi = (oi - 128) * 76309 / 65536 + 4; break;
+					case LevelAdjust.PC2TV: case LevelAdjust.PC2TVY: oi = oi * 65536 / 76309 + 128 + 4; break;
 				}
 				oi = oi / 8;
 
@@ -281,8 +281,8 @@ namespace ALBELOR.AV
 				oi = i * 8;
 				switch (Levels)
 				{
-					case LevelAdjust.TV2PC: oi = (oi - 16 * 64) * 116129 / 132201 + 16 * 64 + 4; break;
-					case LevelAdjust.PC2TV: oi = (oi - 16 * 64) * 132201 / 116129 + 16 * 64 + 4; break;
+					case LevelAdjust.PC2TV: oi = (oi - 16 * 64) * 116129 / 132201 + 16 * 64 + 4; break;
+					case LevelAdjust.TV2PC: oi = (oi - 16 * 64) * 132201 / 116129 + 16 * 64 + 4; break;
 				}
 				oi = oi / 8;
 				tmp = oi;
@@ -310,8 +310,8 @@ namespace ALBELOR.AV
 				oi = i * 8;
 				switch (Levels)
 				{
-					case LevelAdjust.TV2PC: oi = (oi - 16 * 64) * 91881 / 104597 + 16 * 64 + 4; break;
-					case LevelAdjust.PC2TV: oi = (oi - 16 * 64) * 104597 / 91881 + 16 * 64 + 4; break;
+					case LevelAdjust.PC2TV: oi = (oi - 16 * 64) * 91881 / 104597 + 16 * 64 + 4; break;
+					case LevelAdjust.TV2PC: oi = (oi - 16 * 64) * 104597 / 91881 + 16 * 64 + 4; break;
 				}
 				oi = oi / 8;
 				tmp = oi;

@@ -278,16 +278,18 @@ namespace ALBELOR.AV
 
         public static readonly Target Web = new Target()
         {
-            Size = new Size(336, 252),
+            // FFmpeg's H.261 encoder takes only 176x144 and 352x288, and no max rate without a buffer size.
+            Size = new Size(352, 288),
             DisplayAspectRatio = DisplayAspectRatioNarrow,
             FrameBase = new AVRational() { num = 1, den = 15 },
+            VideoMaxBitRate = 0,
             VideoCodecId = AVCodecID.AV_CODEC_ID_H261,
             AudioCodecId = AVCodecID.AV_CODEC_ID_MP3,
         };
 
         public static readonly Target WebWide = new Target(Web)
         {
-            Size = new Size(448, 252),
+            Size = new Size(352, 288),
             DisplayAspectRatio = DisplayAspectRatioWide,
         };
 

@@ -64,6 +64,7 @@ public unsafe class EncoderTests
     {
         var input = Media.Get(name);
         var path = Media.Output("remux.mp4");
+        var written = new List<long>();
         using (var decoder = Open(input))
         using (var encoder = new AVEncoder(path, VideoOnly, null, decoder.StreamInfos.VideoStream.AVStream, default))
         {
@@ -72,9 +73,14 @@ public unsafe class EncoderTests
             while ((packet = decoder.ReadPacket()) != null && !packet.IsEmpty)
                 using (packet)
                     if (decoder.IsVideoPacket(packet))
-                        encoder.WritePacket(packet);
+                        written.Add(encoder.WritePacket(packet));
             packet?.Dispose();
         }
+        // the returned pts, in presentation order, step by one frame in the output's time base
+        written.Sort();
+        var step = written[1] - written[0];
+        Assert.That(step, Is.GreaterThan(0));
+        Assert.That(written, Is.EqualTo(Enumerable.Range(0, 100).Select(i => written[0] + i * step)));
         var streams = Media.Probe(path);
         Assert.That((streams[0]["codec_name"], streams[0]["avg_frame_rate"], streams[0]["nb_read_frames"]), Is.EqualTo(("h264", "25/1", "100")));
         Assert.That(Media.ReferenceLuma(path, 320, 240).Zip(Media.ReferenceLuma(input, 320, 240), Media.Diff).Max(), Is.EqualTo(0));

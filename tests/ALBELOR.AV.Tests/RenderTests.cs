@@ -69,11 +69,26 @@ public class RenderTests
         }
     }
 
+    [TestCase("Web", "4:3")]
+    [TestCase("WebWide", "16:9")]
+    public void TheWebPresetsRender(string preset, string aspect)
+    {
+        var target = Preset(preset);
+        var path = Media.Output("web.avi");
+        using (var clip = new AVClip(Media.Get("a.mp4")))
+            Render(clip, target, path);
+        var streams = Media.Probe(path);
+        Assert.That(streams.Select(s => s["codec_name"]), Is.EqualTo(new[] { "h261", "mp3" }));
+        Assert.That((streams[0]["width"], streams[0]["height"], streams[0]["avg_frame_rate"], streams[0]["nb_read_frames"]), Is.EqualTo(("352", "288", "15/1", "60")));
+        Assert.That(Media.Run("ffprobe", $"-v error -select_streams v -show_entries stream=display_aspect_ratio -of csv=p=0 \"{path}\"").Trim(), Is.EqualTo(aspect));
+    }
+
     [Test]
     public void ACodecThatRefusesItsSettingsEndsTheRun()
     {
         using var clip = new AVClip(Media.Get("a.mp4"));
-        var renderer = new Renderer(new TestRunner(), () => clip, Target.Web, () => new AVEncoder(Media.Output("web.avi"), Target.Web));
+        var target = new Target(Target.Web) { Size = new Size(336, 252) }; // H.261 takes only 176x144 and 352x288
+        var renderer = new Renderer(new TestRunner(), () => clip, target, () => new AVEncoder(Media.Output("web.avi"), target));
         Assert.That(renderer.Run(), Is.False);
         Assert.That(renderer.Error, Does.Contain("H261"));
     }

@@ -17,7 +17,7 @@ public unsafe class TargetTests
         Assert.That(Target.PALWide.DisplayAspectRatio.IsSameAs(Q(16, 9)) && Target.PALWide.Size == Target.PAL.Size);
         Assert.That((Target.NTSC.Size, Target.NTSC.GOPSize, Target.NTSC.FrameBase.IsSameAs(Q(1001, 30000))), Is.EqualTo((new Size(720, 480), 15, true)));
         Assert.That(Target.NTSCWide.DisplayAspectRatio.IsSameAs(Q(16, 9)) && Target.NTSCWide.Size == Target.NTSC.Size);
-        Assert.That((Target.Web.VideoCodecId, Target.Web.AudioCodecId, Target.WebWide.Size), Is.EqualTo((AVCodecID.AV_CODEC_ID_H261, AVCodecID.AV_CODEC_ID_MP3, new Size(448, 252))));
+        Assert.That((Target.Web.VideoCodecId, Target.Web.AudioCodecId, Target.WebWide.Size), Is.EqualTo((AVCodecID.AV_CODEC_ID_H261, AVCodecID.AV_CODEC_ID_MP3, new Size(352, 288))));
         Assert.That((Target.H264VGA.Size, Target.H264VGA.AudioCodecId), Is.EqualTo((new Size(640, 480), AVCodecID.AV_CODEC_ID_NONE)));
         Assert.That((Target.H264.Format, Target.H264.AudioCodecId, Target.H264.ConstantRateFactor, Target.H264.SampleRate), Is.EqualTo(("mp4", AVCodecID.AV_CODEC_ID_AAC, 18, 48000)));
         Assert.That((Target.H264TS.Format, Target.H264TS.FileExtension, Target.H264TS.ConstantRateFactor), Is.EqualTo(("mpegts", ".ts", 18)));
