@@ -1,7 +1,8 @@
 // Renders the media files given on the command line, one after the other with a short
-// cross-fade, faded in from and out to black, into an H.264 .mp4 that fits the first file.
+// cross-fade, faded in from and out to black, into an H.264 .mp4 that fits the first file with a picture.
 //   RenderExample output.mp4 input1 [input2 ...] [avlog=info]
 using ALBELOR.AV;
+using FFmpeg.AutoGen;
 
 var files = args.Where(a => !a.StartsWith("avlog=", StringComparison.OrdinalIgnoreCase)).ToArray();
 if (files.Length < 2)
@@ -22,7 +23,7 @@ foreach (var path in files.Skip(1))
         Console.Error.WriteLine($"cannot read {path}");
         return 1;
     }
-    first ??= clip.Find(c => c is AVStreamClip) is AVStreamClip s ? s.RawClip : null;
+    first ??= clip.Find(c => c is AVStreamClip { HasVideo: true }) is AVStreamClip s ? s.RawClip : null;
     timeline.Append(clip, 0.5);
 }
 // silence under the whole timeline, so that audio goes on past a file without it
@@ -32,7 +33,8 @@ new FadeVideo(timeline, 1, FadeVideo.FaderTypes.ToBlack);
 timeline.AudioFade(0, 1, 0, 100);
 timeline.AudioFade(timeline.Length - 1, 1, 100, 0);
 
-var target = Target.H264.OptimizedFor(first.DecodedSize, first.FrameBase, 30, Target.HDTargetHeights);
+// fitted to the first file with a picture; files with sound alone give an .mp4 with sound alone
+var target = first == null ? new Target(Target.H264) { VideoCodecId = AVCodecID.AV_CODEC_ID_NONE } : Target.H264.OptimizedFor(first.DecodedSize, first.FrameBase, 30, Target.HDTargetHeights);
 var runner = new Runner();
 var renderer = new Renderer(runner, () => timeline, target, () => new AVEncoder(output, target));
 
