@@ -289,7 +289,6 @@ namespace ALBELOR.AV
 
         public static readonly Target WebWide = new Target(Web)
         {
-            Size = new Size(352, 288),
             DisplayAspectRatio = DisplayAspectRatioWide,
         };
 

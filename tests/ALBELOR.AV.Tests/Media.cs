@@ -91,7 +91,7 @@ public class Media
 
     /// <summary>The streams of a file as ffprobe reads them, decoding each to count its frames.</summary>
     public static List<Dictionary<string, string>> Probe(string path) =>
-        Run("ffprobe", $"-v error -count_frames -show_entries stream=index,codec_name,width,height,avg_frame_rate,nb_read_frames -of compact \"{path}\"")
+        Run("ffprobe", $"-v error -count_frames -show_entries stream=index,codec_name,width,height,display_aspect_ratio,avg_frame_rate,nb_read_frames -of compact \"{path}\"")
             .Split('\n').Where(l => l.Contains("stream|"))
             .Select(l => l.Split('|').Select(kv => kv.Split('=')).Where(kv => kv.Length == 2).ToDictionary(kv => kv[0], kv => kv[1]))
             .DistinctBy(s => s["index"]).ToList();

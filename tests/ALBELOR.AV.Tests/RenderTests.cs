@@ -79,8 +79,7 @@ public class RenderTests
             Render(clip, target, path);
         var streams = Media.Probe(path);
         Assert.That(streams.Select(s => s["codec_name"]), Is.EqualTo(new[] { "h261", "mp3" }));
-        Assert.That((streams[0]["width"], streams[0]["height"], streams[0]["avg_frame_rate"], streams[0]["nb_read_frames"]), Is.EqualTo(("352", "288", "15/1", "60")));
-        Assert.That(Media.Run("ffprobe", $"-v error -select_streams v -show_entries stream=display_aspect_ratio -of csv=p=0 \"{path}\"").Trim(), Is.EqualTo(aspect));
+        Assert.That((streams[0]["width"], streams[0]["height"], streams[0]["display_aspect_ratio"], streams[0]["avg_frame_rate"], streams[0]["nb_read_frames"]), Is.EqualTo(("352", "288", aspect, "15/1", "60")));
     }
 
     [Test]
