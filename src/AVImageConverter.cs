@@ -72,12 +72,16 @@ namespace ALBELOR.AV {
 		public void Convert(AVImage inputImage, AVImage outputImage) {
 			// if inputImage is compressed, decode it first
 			var decoded = DecodePicture(inputImage);
-			CreateContext(decoded.Size, decoded.PixelFormat, outputImage.Size, outputImage.PixelFormat);
-			Scale(decoded.Frame, outputImage.Frame);
-			// Timing follows the input, not the decoded temporary, which carries no position.
-			outputImage.CopyPositionFrom(inputImage);
-			if (decoded != inputImage)
-				decoded.Dispose();
+			try {
+				CreateContext(decoded.Size, decoded.PixelFormat, outputImage.Size, outputImage.PixelFormat);
+				Scale(decoded.Frame, outputImage.Frame);
+				// Timing follows the input, not the decoded temporary, which carries no position.
+				outputImage.CopyPositionFrom(inputImage);
+			}
+			finally {
+				if (decoded != inputImage)
+					decoded.Dispose();
+			}
 		}
 
 		public void Convert(AVFrame* inputFrame, AVImage outputImage) {

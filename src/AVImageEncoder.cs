@@ -41,7 +41,8 @@ namespace ALBELOR.AV {
 			// because the frame may belong to the caller.
 			var oqual = iframe->quality;
 			var opts = iframe->pts;
-			iframe->quality = 118; // increases the size of generated jpg
+			// Quality 100 gives qscale 1, the best, and 0 gives 31; a higher one makes a larger jpg.
+			iframe->quality = (int)(ffmpeg.FF_QP2LAMBDA * (1 + (100 - quality) * 0.3));
 			iframe->pts = this.PTS++;
 
 			AVPacket* avp = ffmpeg.av_packet_alloc();

@@ -425,6 +425,7 @@ namespace ALBELOR.AV
             clone._LastImage = null;
             clone._CurrentChunk = null;
             clone._Decoder = null;
+            clone.InputStream = null;
             return clone;
         }
 

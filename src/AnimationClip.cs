@@ -91,8 +91,9 @@ namespace ALBELOR.AV
             {
                 bool ok = decoded != null;
 
-                // Frame size can change; recreate the compositing image when needed.
-                if (ok && _CurrentImage != null)
+                // Frame size can change, and a missing frame shows cleared; recreate the
+                // compositing image each time.
+                if (_CurrentImage != null)
                 {
                     _CurrentImage.Dispose();
                     _CurrentImage = null;

@@ -251,7 +251,8 @@ namespace ALBELOR.AV
             foreach (var f in GetFieldsRecursive(type).ToArray())
             {
                 var value1 = f.GetValue(clip);
-                if (MemberIsPersistent(f))
+                // Fields that JSON skips are copied over like the non-persistent ones.
+                if (MemberIsPersistent(f) && !f.GetCustomAttributes(typeof(JsonIgnoreAttribute), false).Any())
                 {
                     var value2 = f.GetValue(clip2);
                     if(!ObjectsAreEqual(value1,value2))

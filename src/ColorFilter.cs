@@ -188,9 +188,9 @@ namespace ALBELOR.AV
 			if (Autogain)
 			{
 				// The measured range is clamped into 16..236 before stretching it to a span of
-				// 220.
-				maxYc = Math.Min(maxYc, 236);
-				minYc = Math.Max(minYc, 16);
+				// 220; both ends are, so a dark or bright frame gives an empty range.
+				maxYc = Math.Max(Math.Min(maxYc, 236), 16);
+				minYc = Math.Min(Math.Max(minYc, 16), 236);
 
 				if (minYc != maxYc)
 				{

@@ -359,15 +359,22 @@ namespace ALBELOR.AV
 			Rendering = true;
 			var imageCache = new List<AVImage>(Clips.Count);
 
-			foreach (var clip in Clips)
+			try
 			{
-				if (CheckAndDeactivateIfNotActiveAnymore(clip, clock))
-					continue;
+				foreach (var clip in Clips)
+				{
+					if (CheckAndDeactivateIfNotActiveAnymore(clip, clock))
+						continue;
 
-				AVImage renderImage = clip.RenderImage(clip.ParentToClip(clock));
-				imageCache.Add(renderImage);
+					AVImage renderImage = clip.RenderImage(clip.ParentToClip(clock));
+					imageCache.Add(renderImage);
+				}
 			}
-			Rendering = false;
+			finally
+			{
+				// A child that throws leaves the container open to changes again.
+				Rendering = false;
+			}
 
 			foreach (var im in ActiveEffectsAtClock<VideoEffect>(clock))
 				im.RenderFrame(imageCache, im.ParentToClip(clock));

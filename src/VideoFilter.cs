@@ -29,10 +29,10 @@ public unsafe partial class VideoFilter
         private int Faktor;
         private int MidPoint;
         private const uint MapLength = 256u;
-        private byte* _ByteMap;
-        private int* _IntMap;
-        private byte[] _Map;
-        private ushort* _UShortDoubleMap;
+        private volatile byte* _ByteMap;
+        private volatile int* _IntMap;
+        private volatile byte[] _Map;
+        private volatile ushort* _UShortDoubleMap;
 
         public static byte[] GetMap(int faktor, int midpoint)
         {
@@ -81,20 +81,20 @@ public unsafe partial class VideoFilter
             {
                 if (_ByteMap == null)
                 {
-                    // Double-checked build: the table is filled before the pointer is published
-                    // only in the sense that the field is set first, so readers outside the lock
-                    // may see a non-null pointer to a table that is still being filled.
+                    // Double-checked build: the table is filled before the field is set, so readers
+                    // outside the lock see either null or a full table.
                     lock (this)
                     {
                         if (_ByteMap == null)
                         {
                             // Unmanaged 256-byte table from av_malloc; it is never freed here.
                             // Results outside 0..255 wrap when cast to byte.
-                            _ByteMap = (byte*)av_malloc(256L);
+                            var map = (byte*)av_malloc(256L);
                             for (int i = 0; i < 256; i++)
                             {
-                                _ByteMap[i] = (byte)((Faktor * (i - MidPoint) >> 8) + MidPoint);
+                                map[i] = (byte)((Faktor * (i - MidPoint) >> 8) + MidPoint);
                             }
+                            _ByteMap = map;
                         }
                     }
                 }
@@ -114,11 +114,12 @@ public unsafe partial class VideoFilter
                         {
                             // 256 ints of 4 bytes each; values are not clamped, so they can fall
                             // below 0 or above 255.
-                            _IntMap = (int*)av_malloc(1024L);
+                            var map = (int*)av_malloc(1024L);
                             for (int i = 0; i < 256; i++)
                             {
-                                _IntMap[i] = (Faktor * (i - MidPoint) >> 8) + MidPoint;
+                                map[i] = (Faktor * (i - MidPoint) >> 8) + MidPoint;
                             }
+                            _IntMap = map;
                         }
                     }
                 }
@@ -136,11 +137,12 @@ public unsafe partial class VideoFilter
                     {
                         if (_Map == null)
                         {
-                            _Map = new byte[256];
+                            var map = new byte[256];
                             for (int i = 0; i < 256; i++)
                             {
-                                _Map[i] = (byte)((Faktor * (i - MidPoint) >> 8) + MidPoint);
+                                map[i] = (byte)((Faktor * (i - MidPoint) >> 8) + MidPoint);
                             }
+                            _Map = map;
                         }
                     }
                 }
@@ -197,14 +199,15 @@ public unsafe partial class VideoFilter
                             uint num = 65536u;
                             // 65536 entries of 2 bytes each, so 128 KiB of unmanaged memory per
                             // cache entry.
-                            _UShortDoubleMap = (ushort*)av_malloc(2 * num);
+                            var map = (ushort*)av_malloc(2 * num);
                             for (int i = 0; i < num; i++)
                             {
                                 // A scaled byte that goes below 0 or above 255 carries into or
                                 // borrows from the neighbouring byte, because the halves are added
                                 // without clamping.
-                                _UShortDoubleMap[i] = (ushort)(ScaledValue(i & 0xFF) + (ScaledValue(i >> 8) << 8));
+                                map[i] = (ushort)(ScaledValue(i & 0xFF) + (ScaledValue(i >> 8) << 8));
                             }
+                            _UShortDoubleMap = map;
                         }
                     }
                 }
@@ -734,6 +737,12 @@ public unsafe partial class VideoFilter
         {
             CopyPlane(fromFrame, 0, 1, toFrame, 0, 1, 1u, -num);
         }
+
+        // The alpha plane has the luma plane's height.
+        if (pixelformat == AVPixelFormat.AV_PIX_FMT_YUVA420P)
+        {
+            CopyPlane(fromFrame, 0, 1, toFrame, 0, 1, 3u, height);
+        }
     }
 
     public static void Copy(AVFrame* fromFrame, Point fromPoint, AVFrame* toFrame, Point toPoint, Size Size, AVPixelFormat pixelformat)
@@ -788,9 +797,9 @@ public unsafe partial class VideoFilter
         int num4 = toPoint.X / 2;
         int num5 = 0;
         int num6 = 0;
-        // Chroma step sizes are halved to match the subsampling. An odd or 1 shrink factor gives a
-        // chroma step of 0, which repeats a single sample along the row.
-        int num7 = shrinkX / 2;
+        // Chroma steps equal the luma steps: each chroma sample covers two luma samples on both
+        // sides of the copy.
+        int num7 = shrinkX;
         int num8 = 1;
         switch (pixelformat)
         {
@@ -800,7 +809,7 @@ public unsafe partial class VideoFilter
                 num = height / 2;
                 num5 = fromPoint.Y / 2;
                 num6 = toPoint.Y / 2;
-                num8 = shrinkY / 2;
+                num8 = shrinkY;
                 break;
             case AVPixelFormat.AV_PIX_FMT_YUV422P:
                 num = height;

@@ -57,6 +57,7 @@ public unsafe class ImageTests
             first = lease.Encoder;
             Assert.That(JpegSize(lease.Encoder.Encode(frame, 90)), Is.EqualTo(new Size(320, 240)));
             Assert.That(JpegSize(lease.Encoder.Encode(small, 50)), Is.EqualTo(new Size(160, 120)));
+            Assert.That(lease.Encoder.Encode(frame, 90).Length, Is.GreaterThan(lease.Encoder.Encode(frame, 50).Length * 1.2));
         }
         using (var lease = AVImageEncoderPool.GetEncoder())
         {
