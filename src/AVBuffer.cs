@@ -21,7 +21,7 @@ namespace ALBELOR.AV
 		  /// <summary>
 		  /// Ids are taken from a static counter at construction, starting at 1.
 		  /// </summary>
-		  private int Id = NextID++;
+		  private int Id = System.Threading.Interlocked.Increment(ref NextID) - 1;
 		  public static int TotalCount;
 		  public static long TotalBytes;
 		  public string Info;
@@ -120,12 +120,11 @@ namespace ALBELOR.AV
 				 // length frees the old memory and allocates new, uninitialised memory.
 				 if ( _Length == value ) return;					 
 		         Dispose();
-		         this._Length = value;
-		         // av_malloc returning zero is turned into an exception after _Length has already
-		         // been updated.
+		         // av_malloc returning zero is turned into an exception while Length is still 0.
 		         _Buffer = Interop.Lib.av_malloc(value);					
 				 if (_Buffer == IntPtr.Zero)
 					 throw new Exception($"cannot allocate avbuffer for {value} bytes");
+		         this._Length = value;
 
 				 lock ( ActualBuffers ) {
 					// Length already returns the new value here, so the totals grow by the new

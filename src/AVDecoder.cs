@@ -188,6 +188,9 @@ namespace ALBELOR.AV
         public string Info;
 
         readonly object Lock = new object();
+        // Held by the packet queue's reader thread while it reads, and by Dispose and seeks, so
+        // the format context is not closed or moved under a read.
+        readonly object ReadLock = new object();
         const double NoDecodedClock = -double.MaxValue / 2;
 
         public void Dispose()
@@ -210,19 +213,22 @@ namespace ALBELOR.AV
                 // infos are released only once.
                 if (!_Disposed)
                 {
-                    // With an IOManager, the manager owns the format context and closes it.
-                    if (_Manager != null)
+                    lock (ReadLock)
                     {
-                        _Manager.Dispose();
-                        _Manager = null;
-                        _FormatCtx = null;
-                    }
-                    else
-                    {
-                        fixed (AVFormatContext** p = &_FormatCtx)
+                        // With an IOManager, the manager owns the format context and closes it.
+                        if (_Manager != null)
                         {
-                            ffmpeg.avformat_close_input(p);
+                            _Manager.Dispose();
+                            _Manager = null;
                             _FormatCtx = null;
+                        }
+                        else
+                        {
+                            fixed (AVFormatContext** p = &_FormatCtx)
+                            {
+                                ffmpeg.avformat_close_input(p);
+                                _FormatCtx = null;
+                            }
                         }
                     }
 
@@ -486,8 +492,8 @@ namespace ALBELOR.AV
 
                 while (true)
                 {
-                    Packet p = ReadNextPacket();
-                    if (p == null)
+                    using Packet p = ReadNextPacket();
+                    if (p == null || p.IsEmpty)
                     {
                         if (DebugMode)
                         {
@@ -558,7 +564,11 @@ namespace ALBELOR.AV
         private int SeekFile(long min, long target, long max, int flags)
         {
             int si = MasterStream.StreamIndex;
-            int r = ffmpeg.avformat_seek_file(_FormatCtx, si, min, target, max, flags);
+            int r;
+            lock (ReadLock)
+            {
+                r = ffmpeg.avformat_seek_file(_FormatCtx, si, min, target, max, flags);
+            }
             AVTools.CheckAVError(r, $"seekfile min:{min} target:{target} max:{max} flags:{flags} si:{si} on {this}", ThrowOnError);
             return r;
         }
@@ -777,8 +787,10 @@ namespace ALBELOR.AV
                     }
 
                     AVFormatContext* pFormatCtx = null;
-                    AVTools.CheckAVError(ffmpeg.avformat_open_input(&pFormatCtx, fileName, null, &options),
-                        $"{this} cannot open {fileName}", true);
+                    int opened = ffmpeg.avformat_open_input(&pFormatCtx, fileName, null, &options);
+                    // The entries that the open did not take are left in the dictionary.
+                    ffmpeg.av_dict_free(&options);
+                    AVTools.CheckAVError(opened, $"{this} cannot open {fileName}", true);
 
                     this._FormatCtx = pFormatCtx;
                 }
@@ -823,7 +835,12 @@ namespace ALBELOR.AV
         {
             while (true)
             {
-                Packet p = this.ReadPacket();
+                Packet p;
+                // A disposed decoder has no format context left, which ends the reading.
+                lock (ReadLock)
+                {
+                    unsafe { p = _FormatCtx == null ? null : this.ReadPacket(); }
+                }
                 if (p == null)
                 {
                     break;
@@ -975,8 +992,8 @@ namespace ALBELOR.AV
 
                         using (p = ReadNextPacket())
                         {
-                            // A null packet comes from an empty queue or a read error, and it is
-                            // not treated as the end of the stream.
+                            // A read error, like the end of the file, gives a packet with no
+                            // payload, which ends the stream once the decoders are flushed.
                             bool isEmpty = p != null && p.IsEmpty;
 
                             if (PacketFilter != null && !isEmpty)
@@ -1059,7 +1076,6 @@ namespace ALBELOR.AV
                 if (!AVTools.ResultIsEOF(err))
                 {
                     AVTools.CheckAVError(err, $"{this} read frame result", ThrowOnError);
-                    return null;
                 }
 
                 if (this.DebugMode)
@@ -1068,8 +1084,8 @@ namespace ALBELOR.AV
                 }
             }
 
-            // At the end of the file a packet with no payload is returned so the decoders get a
-            // flush signal.
+            // At the end of the file, or after a read error, a packet with no payload is returned so
+            // the decoders get a flush signal.
             return new Packet(packet, default(AVRational), default(DateTime));
         }
 

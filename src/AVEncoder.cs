@@ -351,9 +351,9 @@ namespace ALBELOR.AV
             {
                 codecCtx->mb_decision = _Target.MacroBlockDecision;
                 codecCtx->trellis = _Target.Trellis;
-                // This assignment replaces every flag set so far, including the GLOBAL_HEADER flag
-                // set just above, with the target's codec flags.
-                codecCtx->flags = _Target.CodecFlags;
+                // The target's codec flags replace the ones set so far, except the GLOBAL_HEADER
+                // flag set just above, which the container needs.
+                codecCtx->flags = _Target.CodecFlags | (codecCtx->flags & ffmpeg.AV_CODEC_FLAG_GLOBAL_HEADER);
                 codecCtx->me_cmp = _Target.FullPixelMotionEstimationComparisonFunction;
                 codecCtx->me_sub_cmp = _Target.SubPixelMotionEstimationComparisonFunction;
                 codecCtx->rc_max_rate = _Target.VideoMaxBitRate;

@@ -41,9 +41,15 @@ namespace ALBELOR.AV
             var args = $"time_base={timeBase.num}/{timeBase.den}:sample_rate={sampleRate}:" +
                        $"sample_fmt={sampleFormatName}:channel_layout={(*channelLayout).FilterText}";
 
+            var outputLayout = (*outputChannelLayout).FilterText;
             ConfigureSimpleFilter("abuffer", "abuffersink", args,
                 delegate (AVFilterContext* outContext)
                 {
+                    // The sink accepts only the requested sample format and layout, so the graph
+                    // description must end up converting to them.
+                    AVSampleFormat format = _OutputSampleFormat;
+                    ffmpeg.av_opt_set_bin(outContext, "sample_fmts", (byte*)&format, sizeof(AVSampleFormat), ffmpeg.AV_OPT_SEARCH_CHILDREN);
+                    ffmpeg.av_opt_set(outContext, "ch_layouts", outputLayout, ffmpeg.AV_OPT_SEARCH_CHILDREN);
                 });
         }
 

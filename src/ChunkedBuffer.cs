@@ -39,11 +39,13 @@ namespace ALBELOR.AV
             Array.Copy(buffer, data, len);
             var chunk = new Chunk()
             {
-                Position = _Length,
                 Data = data
             };
 
             lock(_Chunks){
+                // The position is taken under the lock, so chunks appended at the same time
+                // follow each other.
+                chunk.Position = _Length;
                 _Chunks.Add(chunk);
                 _Length += len;
             }

@@ -138,7 +138,7 @@ namespace ALBELOR.AV
 			// The decoder needs it to time frames it trims (mp3 and aac priming).
 			_CodecCtx->pkt_timebase = _TimeBase;
 
-			_ = avcodec_open2(_CodecCtx, _Codec, null);
+			AVTools.CheckAVError(avcodec_open2(_CodecCtx, _Codec, null), "cannot open decoder for " + dbgct);
 
 		}
 

@@ -72,6 +72,24 @@ public unsafe class AudioTests
         Assert.That(peak, Is.GreaterThan(2000));
         var right = Measure(samples.Skip(1).ToArray(), 0.2, 1.8);
         Assert.That(right.peak, Is.EqualTo(peak).Within(peak / 20));
+        if (name != "tone.wav")
+            return;
+
+        // a stream filter whose graph converts nothing still gives the requested format and layout
+        AVChannelLayout stereo, mono;
+        ffmpeg.av_channel_layout_from_string(&stereo, "stereo");
+        ffmpeg.av_channel_layout_from_string(&mono, "mono");
+        using var filter = (StreamFilter)typeof(StreamFilter).Assembly.GetType("ALBELOR.AV.AudioStreamFilter")!.GetConstructors()[0].Invoke(new object[] {
+            48000, AVSampleFormat.AV_SAMPLE_FMT_S16, System.Reflection.Pointer.Box(&stereo, typeof(AVChannelLayout*)), SampleBase,
+            AVSampleFormat.AV_SAMPLE_FMT_FLTP, System.Reflection.Pointer.Box(&mono, typeof(AVChannelLayout*)), "anull" });
+        var frame = ffmpeg.av_frame_alloc();
+        (frame->format, frame->sample_rate, frame->nb_samples) = ((int)AVSampleFormat.AV_SAMPLE_FMT_S16, 48000, 1024);
+        ffmpeg.av_channel_layout_copy(&frame->ch_layout, &stereo);
+        ffmpeg.av_frame_get_buffer(frame, 0);
+        filter.AddFrame(frame);
+        var output = filter.Poll();
+        Assert.That(((AVSampleFormat)output->format, output->ch_layout.nb_channels), Is.EqualTo((AVSampleFormat.AV_SAMPLE_FMT_FLTP, 1)));
+        ffmpeg.av_frame_free(&output);
     }
 
     [TestCase("tone.mp3", 440)]

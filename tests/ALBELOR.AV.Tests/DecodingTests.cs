@@ -72,6 +72,18 @@ public unsafe class DecodingTests
             Assert.That(clip.Valid, Is.False);
         var e = Assert.Catch(() => Open(path));
         Assert.That(e.Message, Does.Contain(path));
+
+        // a stream whose decoder does not open (more channels than FFmpeg takes) fails the open
+        var wav = new MemoryStream();
+        using (var w = new BinaryWriter(wav))
+        {
+            w.Write("RIFF"u8); w.Write(36 + 4800); w.Write("WAVEfmt "u8); w.Write(16);
+            w.Write((short)1); w.Write((short)600); w.Write(8000); w.Write(8000 * 1200); w.Write((short)1200); w.Write((short)16);
+            w.Write("data"u8); w.Write(4800); w.Write(new byte[4800]);
+        }
+        var channels = Media.Output("channels.wav");
+        File.WriteAllBytes(channels, wav.ToArray());
+        Assert.That(Assert.Catch(() => Open(channels, streams: StreamFlags.Audio)).Message, Does.Contain("decoder"));
     }
 
     [Test]

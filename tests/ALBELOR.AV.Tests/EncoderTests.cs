@@ -41,6 +41,9 @@ public unsafe class EncoderTests
             Assert.That(Count(bytes, "moof"), Is.InRange(2, 20));
         if (fragment == FragmentationMode.EveryFrame)
             Assert.That(Count(bytes, "moof"), Is.GreaterThan(80)); // one a flush, once the encoder gives packets
+        if (fragment == FragmentationMode.None) // a codec other than H.264 gives the container its headers too
+            using (var mpeg4 = new AVEncoder(Media.Output("mpeg4.mp4"), new Target(target) { VideoCodecId = AVCodecID.AV_CODEC_ID_MPEG4, VideoMaxBitRate = 0 }))
+                Assert.That(mpeg4.VideoCodecContext->extradata_size, Is.GreaterThan(0));
     }
 
     [Test]

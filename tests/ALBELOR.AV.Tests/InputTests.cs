@@ -18,6 +18,10 @@ public unsafe class InputTests
             foreach (var frame in new[] { 0, 40, 99 })
                 using (var image = video.RenderImage(frame * 0.04))
                     Assert.That(Media.Diff(Media.Luma(image), Frames[frame]), Is.EqualTo(0));
+            // a clone that is put away before it renders leaves the original's stream open
+            video.Clone().Deactivate();
+            using (var image = video.RenderImage(10 * 0.04))
+                Assert.That(Media.Diff(Media.Luma(image), Frames[10]), Is.EqualTo(0));
         }
         Assert.That(opened, Is.EqualTo(new[] { Media.Get("a.mp4") }));
 
@@ -45,10 +49,29 @@ public unsafe class InputTests
             Assert.That(read.Result.Item2, Is.EqualTo(read.Result.Item1).And.GreaterThan(40), name);
         }
 
+        // a stream whose reads fail from some point on ends there too
+        var failing = Task.Run(() =>
+        {
+            using var file = File.OpenRead(Media.Get("c.mkv"));
+            var stream = new FailingStream(file);
+            using var decoder = Open(null, AVDecoder.Flags.None, manager: new IOManager(IOModes.Read, _ => stream));
+            stream.Failing = true;
+            return ReadAll(decoder);
+        });
+        Assert.That(failing.Wait(TimeSpan.FromSeconds(20)), "ReadAndDecode did not end after a read error");
+        Assert.That(failing.Result, Is.LessThan(50));
+
         using var noMedia = new AVMemoryStream(System.Text.Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("no media here ", 300))));
         Assert.Throws<AVException>(() => Open(null, manager: new IOManager(IOModes.Read, _ => new AVReadMemoryStream(noMedia))));
         GC.Collect();
         GC.WaitForPendingFinalizers();
+    }
+
+    /// <summary>A caller's stream whose reads throw once Failing is set.</summary>
+    class FailingStream(Stream stream) : AVStreamMapper(stream), IAVStream
+    {
+        public bool Failing;
+        int IAVStream.Read(byte* buf, int count) => Failing ? throw new IOException("read failed") : Read(buf, count);
     }
 
     [Test]
@@ -95,5 +118,9 @@ public unsafe class InputTests
         using var first = queued.DequeuePacket();
         Assert.That(first.WallClock, Is.InRange(start, DateTime.UtcNow));
         Assert.That(queued.IsVideoPacket(first) || queued.IsAudioPacket(first));
+
+        // decoders put away while their reader threads still read
+        for (int i = 0; i < 30; i++)
+            Open(Media.Get("a.mp4"), AVDecoder.Flags.PacketQueue, streams: StreamFlags.All).Dispose();
     }
 }

@@ -57,6 +57,12 @@ public class UtilityTests
         Assert.That(buffer.GetBytes(), Is.EqualTo(new byte[] { 1, 7, 8 }));
         buffer.Clear();
         Assert.That((buffer.Length, buffer.GetBytes().Length), Is.EqualTo((0L, 0)));
+
+        // chunks appended from several threads at once follow each other
+        Parallel.For(0, 20000, i => buffer.Append(new[] { (byte)i, (byte)i }, 2));
+        var pairs = buffer.GetBytes().Chunk(2).ToList();
+        Assert.That(pairs.Count(p => p[0] == p[1]), Is.EqualTo(20000));
+        Assert.That(pairs.GroupBy(p => p[0]).Select(g => g.Count()), Is.All.InRange(78, 79)); // 20000 values over 256
     }
 
     [Test]
